@@ -26,4 +26,5 @@ public enum PaymentStatus {
     Paid,
     Failed,
     Refunded,
+    Canceled,
 }

@@ -20,7 +20,7 @@ public static class AccountPaymentsQuery
     public const int DefaultLimit = 50;
 
     public static async Task<IReadOnlyList<AccountPaymentRow>> GetPaidAsync(
-        GallaRiaDbContext db,
+        SayPlusDbContext db,
         Guid userId,
         int limit = DefaultLimit,
         CancellationToken cancellationToken = default)

@@ -9,7 +9,7 @@ public static class AccountProfileQuery
     public const string NoSubscriptionPlanName = "Не оформлена";
     public const string FreePlanName = "Бесплатный";
 
-    public static async Task<AccountProfile> GetAsync(GallaRiaDbContext db, Guid userId, CancellationToken cancellationToken = default)
+    public static async Task<AccountProfile> GetAsync(SayPlusDbContext db, Guid userId, CancellationToken cancellationToken = default)
     {
         var subscription = await UserSubscriptionQuery.GetAsync(db, userId, cancellationToken);
 
@@ -55,7 +55,7 @@ public static class AccountProfileQuery
             AudioSecondsRemainingPercent: audioQuota.RemainingPercent);
     }
 
-    private static async Task<AccountProfile> CreateFreeProfileAsync(GallaRiaDbContext db, CancellationToken cancellationToken)
+    private static async Task<AccountProfile> CreateFreeProfileAsync(SayPlusDbContext db, CancellationToken cancellationToken)
     {
         var freePlan = await db.Plans.FirstOrDefaultAsync(p => p.Type == PlanType.Free, cancellationToken);
         // An empty or whitespace plan name in the database falls back to the built-in free name.

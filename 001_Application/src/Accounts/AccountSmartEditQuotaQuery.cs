@@ -11,7 +11,7 @@ public sealed record AccountSmartEditQuota(
 
 public static class AccountSmartEditQuotaQuery
 {
-    public static async Task<AccountSmartEditQuota> GetAsync(GallaRiaDbContext db, Guid userId, CancellationToken cancellationToken)
+    public static async Task<AccountSmartEditQuota> GetAsync(SayPlusDbContext db, Guid userId, CancellationToken cancellationToken)
     {
         var subscription = await UserSubscriptionQuery.GetAsync(db, userId, cancellationToken);
 

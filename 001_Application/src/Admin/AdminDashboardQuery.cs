@@ -16,7 +16,7 @@ public static class AdminDashboardQuery
     public const int DailyWindowDays = 7;
 
     public static async Task<AdminDashboardSummary> GetAsync(
-        GallaRiaDbContext db,
+        SayPlusDbContext db,
         int periodDays,
         DateTime? utcNow = null,
         CancellationToken cancellationToken = default)
@@ -43,7 +43,7 @@ public static class AdminDashboardQuery
         var usersWithPaymentRows = await db.Users
             .CountAsync(
                 u => u.CreatedAt >= periodStart
-                     && db.Payments.Any(p => p.UserId == u.Id && p.Status == PaymentStatus.Succeeded),
+                     && db.Payments.Any(p => p.UserId == u.Id && p.Status == PaymentStatus.Paid),
                 cancellationToken);
 
         var subscriptions = await db.Subscriptions.ToListAsync(cancellationToken);
@@ -52,7 +52,7 @@ public static class AdminDashboardQuery
         var plansByType = plans.GroupBy(p => p.Type).ToDictionary(g => g.Key, g => g.First());
 
         var activeSubscriptions = subscriptions.Where(s => UserSubscriptionQuery.IsActive(s, now)).ToList();
-        var paidActiveSubscriptions = activeSubscriptions.Where(s => s.PlanId != PlanType.Free).ToList();
+        var paidActiveSubscriptions = activeSubscriptions.Where(s => s.PlanId != PlanType.Trial).ToList();
 
         var activeByPlan = paidActiveSubscriptions
             .GroupBy(s => s.PlanId)
@@ -72,13 +72,13 @@ public static class AdminDashboardQuery
             .ToListAsync(cancellationToken);
 
         var paymentTotalsByCurrency = recentPayments
-            .Where(p => p.Status == PaymentStatus.Succeeded)
+            .Where(p => p.Status == PaymentStatus.Paid)
             .GroupBy(p => p.Currency)
             .OrderBy(g => g.Key)
             .Select(g => new AdminMoneyTotal(g.Key, BillingPeriodCalculator.MinorToAmount(g.Sum(p => p.AmountMinor)), g.Count()))
             .ToList();
 
-        var paymentsSucceeded = recentPayments.Count(p => p.Status == PaymentStatus.Succeeded);
+        var paymentsSucceeded = recentPayments.Count(p => p.Status == PaymentStatus.Paid);
         var paymentsFailed = recentPayments.Count(p => p.Status == PaymentStatus.Failed);
         var paymentsRefunded = recentPayments.Count(p => p.Status == PaymentStatus.Refunded);
 
@@ -133,9 +133,9 @@ public static class AdminDashboardQuery
             .Select(date => new AdminAudioDailyPoint(date, dailyAudioSeconds.GetValueOrDefault(date)))
             .ToList();
 
-        var usersWithFreeOnly = activeSubscriptions.Count(s => s.PlanId == PlanType.Free);
-        var usersWithExpiredPaid = subscriptions.Count(s => s.PlanId == PlanType.Free && !UserSubscriptionQuery.IsActive(s, now));
-        var usersWithExpiredSubscription = subscriptions.Count(s => s.PlanId != PlanType.Free && !UserSubscriptionQuery.IsActive(s, now));
+        var usersWithFreeOnly = activeSubscriptions.Count(s => s.PlanId == PlanType.Trial);
+        var usersWithExpiredPaid = subscriptions.Count(s => s.PlanId == PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
+        var usersWithExpiredSubscription = subscriptions.Count(s => s.PlanId != PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
         var activePaidNoRecurring = paidActiveSubscriptions.Count(s => !s.AutoRenewEnabled);
 
         return new AdminDashboardSummary(

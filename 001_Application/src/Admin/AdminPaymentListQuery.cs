@@ -78,7 +78,7 @@ public static class AdminPaymentListQuery
             .Select(group => new { Status = group.Key, Count = group.Count() })
             .ToDictionaryAsync(item => item.Status, item => item.Count, cancellationToken);
         var totals = await rows
-            .Where(row => row.Status == PaymentStatus.Succeeded)
+            .Where(row => row.Status == PaymentStatus.Paid)
             .GroupBy(row => row.Currency)
             .Select(group => new
             {
@@ -134,7 +134,7 @@ public static class AdminPaymentListQuery
             normalizedPageSize,
             filter,
             parsedTotals,
-            totalsByStatus.GetValueOrDefault(PaymentStatus.Succeeded),
+            totalsByStatus.GetValueOrDefault(PaymentStatus.Paid),
             totalsByStatus.GetValueOrDefault(PaymentStatus.Pending),
             totalsByStatus.GetValueOrDefault(PaymentStatus.Failed),
             totalsByStatus.GetValueOrDefault(PaymentStatus.Canceled));

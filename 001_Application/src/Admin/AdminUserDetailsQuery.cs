@@ -133,7 +133,7 @@ public static class AdminUserDetailsQuery
         // Only succeeded payments count toward the money totals. They are loaded once and filtered
         // in memory for the 30-day window, so both totals come from the same rows.
         var allSucceeded = await db.Payments
-            .Where(payment => payment.UserId == userId && payment.Status == PaymentStatus.Succeeded)
+            .Where(payment => payment.UserId == userId && payment.Status == PaymentStatus.Paid)
             .Select(payment => new { payment.AmountMinor, payment.Currency, OccurredAt = payment.PaidAt ?? payment.CreatedAt })
             .ToListAsync(cancellationToken);
 

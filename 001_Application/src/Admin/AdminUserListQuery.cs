@@ -1,4 +1,3 @@
-using Application.Common;
 using Data;
 using Domain;
 using Microsoft.EntityFrameworkCore;

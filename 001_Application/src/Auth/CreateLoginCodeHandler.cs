@@ -12,9 +12,9 @@ public sealed class CreateLoginCodeHandler : IRequestHandler<CreateLoginCodeRequ
     /// </summary>
     private static readonly TimeSpan CodeTtl = TimeSpan.FromMinutes(2);
 
-    private readonly GallaRiaDbContext _context;
+    private readonly SayPlusDbContext _context;
 
-    public CreateLoginCodeHandler(GallaRiaDbContext context) => _context = context;
+    public CreateLoginCodeHandler(SayPlusDbContext context) => _context = context;
 
     public async Task<CreateLoginCodeResponse> Handle(CreateLoginCodeRequest request, CancellationToken cancellationToken)
     {

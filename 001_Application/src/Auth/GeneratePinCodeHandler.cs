@@ -13,7 +13,7 @@ namespace Application.Auth;
 
 public class GeneratePinCodeHandler : IRequestHandler<GeneratePinCodeRequest, GeneratePinCodeResponse>
 {
-    private readonly GallaRiaDbContext _context;
+    private readonly SayPlusDbContext _context;
     private readonly IValidator<GeneratePinCodeRequest> _validator;
     private readonly UserManager<AppUser> _userManager;
     private readonly IEmailService _emailService;
@@ -27,7 +27,7 @@ public class GeneratePinCodeHandler : IRequestHandler<GeneratePinCodeRequest, Ge
     private const int PinTtlMinutes = 15;
 
     public GeneratePinCodeHandler(
-        GallaRiaDbContext context,
+        SayPlusDbContext context,
         IValidator<GeneratePinCodeRequest> validator,
         UserManager<AppUser> userManager,
         IEmailService emailService,

@@ -25,9 +25,9 @@ public sealed class CloudPaymentsCheckoutResult
 
 public sealed class CloudPaymentsCheckoutService
 {
-    private readonly GallaRiaDbContext _db;
+    private readonly SayPlusDbContext _db;
 
-    public CloudPaymentsCheckoutService(GallaRiaDbContext db)
+    public CloudPaymentsCheckoutService(SayPlusDbContext db)
     {
         _db = db;
     }

@@ -10,9 +10,9 @@ namespace Application.Billing;
 /// </summary>
 public sealed class SubscriptionBillingService
 {
-    private readonly GallaRiaDbContext _db;
+    private readonly SayPlusDbContext _db;
 
-    public SubscriptionBillingService(GallaRiaDbContext db) => _db = db;
+    public SubscriptionBillingService(SayPlusDbContext db) => _db = db;
 
     /// <summary>
     /// Does not save: the caller must call SaveChangesAsync, and payment.SubscriptionId points at a
@@ -87,7 +87,7 @@ public sealed class SubscriptionBillingService
 
         // Moving from FREE to a paid plan, or paying after expiry, restarts the term from now
         // instead of stacking on leftover time.
-        var startedFromFree = subscription.PlanId == PlanType.FREE && payment.PlanId != PlanType.FREE;
+        var startedFromFree = subscription.PlanId == PlanType.Free && payment.PlanId != PlanType.Free;
 
         var expired = !UserSubscriptionQuery.IsActive(subscription, now);
 

@@ -19,11 +19,11 @@ public sealed record SubscriptionCancelResult(
 /// </summary>
 public sealed class SubscriptionCancelService
 {
-    private readonly GallaRiaDbContext _db;
+    private readonly SayPlusDbContext _db;
     private readonly ICloudPaymentsSubscriptionsClient _cloudPaymentsClient;
 
     public SubscriptionCancelService(
-        GallaRiaDbContext db,
+        SayPlusDbContext db,
         ICloudPaymentsSubscriptionsClient cloudPaymentsClient)
     {
         _db = db;

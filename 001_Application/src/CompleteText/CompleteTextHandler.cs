@@ -13,13 +13,13 @@ namespace Application.CompleteText;
 public class CompleteTextHandler : IRequestHandler<CompleteTextCommand, CompleteTextResult>
 {
     private readonly ILlmClient _llmClient;
-    private readonly GallaRiaDbContext _context;
+    private readonly SayPlusDbContext _context;
     private readonly ICurrentUserService _currentUserService;
     private readonly ILogger<CompleteTextHandler> _logger;
 
     public CompleteTextHandler(
         ILlmClient llmClient,
-        GallaRiaDbContext context,
+        SayPlusDbContext context,
         ICurrentUserService currentUserService,
         ILogger<CompleteTextHandler> logger)
     {

@@ -47,8 +47,8 @@ public class TransformTextHandler(
         var sourceNormalization = SpokenSymbolNormalizer.Apply(command.Text);
         var source = sourceNormalization.Text;
         string text;
-        if (command.CleanupMode == CleanupMode.None
-            && command.Translation == TranslationMode.None)
+        if (command.CleanupMode == CleanupModeId.None
+            && command.Translation == TranslationTargetId.None)
         {
             text = source;
         }
@@ -61,8 +61,8 @@ public class TransformTextHandler(
             }
             // Context is used only for plain cleanup with the default prompt. Translation and edit
             // variants never see it, so their responses are never parsed as context JSON.
-            var safeContext = command.Translation == TranslationMode.None
-                && command.PromptVariant == PromptVariant.Default
+            var safeContext = command.Translation == TranslationTargetId.None
+                && command.PromptVariant == PromptVariantId.Full
                 ? DictationContextSanitizer.Sanitize(command.Context)
                 : null;
             // Редактирование использует свой вариант промпта (PromptVariant)
@@ -95,9 +95,9 @@ public class TransformTextHandler(
                     out contextCandidateDecision,
                     out doubts);
             }
-            else if (command.CleanupMode != CleanupMode.None
-                && command.Translation == TranslationMode.None
-                && command.PromptVariant == PromptVariant.Default)
+            else if (command.CleanupMode != CleanupModeId.None
+                && command.Translation == TranslationTargetId.None
+                && command.PromptVariant == PromptVariantId.Full)
             {
                 text = AcceptCleanupResponseOrFallback(
                     command,
@@ -293,7 +293,7 @@ public class TransformTextHandler(
                 command.Translation);
         }
 
-        if (command.Translation != TranslationMode.None)
+        if (command.Translation != TranslationTargetId.None)
         {
             return string.IsNullOrWhiteSpace(completed) ? source : completed;
         }

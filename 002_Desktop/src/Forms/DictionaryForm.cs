@@ -480,7 +480,7 @@ public sealed class DictionaryForm : Form
         // Enter in the field and pasted lists share one path: one line becomes
         // exactly one entry, blanks are ignored, and the field keeps its text
         // only if the file could not be written.
-        var candidates = text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var candidates = text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim());
         var added = 0;
         var duplicates = 0;
         var tooLong = 0;

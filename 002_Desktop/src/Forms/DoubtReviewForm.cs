@@ -122,7 +122,14 @@ public sealed class DoubtReviewForm : Form
         _text.MouseMove += TextMouseMove;
         _text.HandleCreated += (_, _) =>
         {
-            SetWindowTheme(_text.Handle, "DarkMode_Explorer", null);
+            try
+            {
+                SetWindowTheme(_text.Handle, "DarkMode_Explorer", null);
+            }
+            catch (DllNotFoundException)
+            {
+                // No uxtheme outside Windows: the scrollbar keeps its default look.
+            }
             ApplyTextIndents();
             PaintSpans();
         };

@@ -1299,7 +1299,7 @@ public partial class MainForm : Form
         var insertVerdict = _insertTarget.Evaluate(_targetWindow);
         _diagnostics.Line("вставка в " + DiagnosticTargetInfo.Describe(
             _targetInputHwnd != IntPtr.Zero ? _targetInputHwnd : _targetWindow) + ": " + DiagnosticTargetInfo.InsertVerdict(insertVerdict));
-        if (insertVerdict == DictationInsertVerdict.Inserting)
+        if (insertVerdict == DictationInsertVerdict.Allowed)
         {
             pasteOutcome = _typingService.PasteText(text, _targetWindow, _targetInputHwnd, false);
         }
@@ -1311,7 +1311,7 @@ public partial class MainForm : Form
         // kept as context for later phrases.
         if (_appSettings.UseAppContext
             && _sessionMode == DictationModeId.Literate
-            && pasteOutcome is DictationPasteOutcome.Direct or DictationPasteOutcome.ClipboardFallback)
+            && pasteOutcome is DictationPasteOutcome.SuccessConfirmed or DictationPasteOutcome.SuccessUnconfirmed)
         {
             _recentDictationBuffer.Add(text);
         }
@@ -1574,6 +1574,45 @@ public partial class MainForm : Form
         var raw = (await _speechService.TranscribeAsync(wav)).Trim();
         _diagnostics.Line("локально: текст готов");
         return raw;
+    }
+
+    /// <summary>
+    /// «Быстрый» распознаёт на этом компьютере. «Грамотный» и «Перевод» отдают звук со словарём
+    /// серверу; при исчерпанном лимите минут или отказе сервера звук распознаётся здесь же, а без
+    /// связи с сервером ещё и ставится CloudFailed, чтобы чистку не пытаться.
+    /// </summary>
+    private async Task<(string Text, bool CloudFailed)> RecognizeSpeechAsync(byte[] wav, DictationModeId mode)
+    {
+        if (mode == DictationModeId.Quick)
+        {
+            return (await TranscribeLocallyAsync(wav), false);
+        }
+
+        try
+        {
+            var text = (await _sayPlusApiClient.TranscribeAsync(wav, _userWords.Load())).Trim();
+            _diagnostics.Line("облако: текст готов");
+            return (text, false);
+        }
+        catch (Exception ex) when (_sayPlusApiClient.IsAudioSecondsLimitExceededException(ex))
+        {
+            _diagnostics.Line("облако: лимит минут распознавания, распознаём локально");
+            RunOnUiThread(() => ShowTrayToast(AudioSecondsLimitMessages.Body));
+            return (await TranscribeLocallyAsync(wav), false);
+        }
+        catch (Exception ex) when (ex is SayPlusApiException || _sayPlusApiClient.IsUnauthorizedException(ex))
+        {
+            // A refusal such as an expired sign-in is left to the cleanup step, which signs in
+            // again; the sound itself is recognized here.
+            _diagnostics.Line("облако: отказ сервера, распознаём локально", ex);
+            return (await TranscribeLocallyAsync(wav), false);
+        }
+        catch (Exception ex)
+        {
+            _cloudUnavailable = true;
+            _diagnostics.Line("облако недоступно, распознаём локально", ex);
+            return (await TranscribeLocallyAsync(wav), true);
+        }
     }
 
     private async Task<(string Text, DictationModeId? FallbackMode, TransformFallbackKind? FallbackKind)> ResolveTextToInsertAsync(

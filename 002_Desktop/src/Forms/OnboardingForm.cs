@@ -20,7 +20,7 @@ public sealed class OnboardingForm : SysForms.Form
 
     private readonly ModelService _modelService;
     private readonly SettingsService _settingsService;
-    private readonly GallaRiaApiClient _gallaRiaApiClient;
+    private readonly SayPlusApiClient _gallaRiaApiClient;
     private readonly SubscriptionService _subscriptionService;
     private readonly bool _isDebugRun;
     private readonly Action<OnboardingResult>? _onCompleted;
@@ -145,7 +145,7 @@ public sealed class OnboardingForm : SysForms.Form
     public OnboardingForm(
         ModelService modelService,
         SettingsService settingsService,
-        GallaRiaApiClient gallaRiaApiClient,
+        SayPlusApiClient gallaRiaApiClient,
         SubscriptionService subscriptionService,
         RecordingService recordingService,
         SpeechService speechService,
@@ -500,7 +500,7 @@ public sealed class OnboardingForm : SysForms.Form
         // RefreshCompleteSummary tries to apply it when the Complete step is shown.
         var modeSwitchShortcut = _hotkeyService.IsModeSwitchHotkeyRegistered
             ? ModeSwitchShortcutId.CtrlAltM
-            : ModeSwitchShortcutId.Off;
+            : ModeSwitchShortcutId.None;
 
         // A debug run leaves settings and the onboarding-completed flag untouched, but the
         // completion callback and the OK result still fire.
@@ -788,8 +788,8 @@ public sealed class OnboardingForm : SysForms.Form
         }
 
         _modelStep.Card.SetState(_modelService.IsInstalled
-            ? ModelCardState.Downloaded
-            : ModelCardState.NotDownloaded);
+            ? ModelCardState.Installed
+            : ModelCardState.NotInstalled);
         UpdateFooter();
     }
 

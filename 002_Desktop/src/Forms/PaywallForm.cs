@@ -217,7 +217,7 @@ public sealed class PaywallForm : Form
             {
                 // Any refresh failure is swallowed so the dialog still renders from the cached
                 // state below.
-                await _subscriptionService.GetBlockReasonAfterRefreshAsync(forceRefresh: true).ConfigureAwait(true);
+                await _subscriptionService.GetBlockReasonAfterRefreshAsync(attemptServerRefresh: true).ConfigureAwait(true);
             }
             catch
             {

@@ -10,4 +10,7 @@ public enum PaywallReason
     TrialDaysLeft1,
     TrialExpired,
     FreeDailyLimit,
+    Blocked,
+    TooManyConcurrentDevices,
+    DeviceBlocked,
 }

@@ -36,8 +36,10 @@ internal static class RoundedOverlayHelper
             return;
         }
 
-        // designRadius is in design units; e.g. 8 becomes 12 pixels at 150% scaling.
-        var radius = form.LogicalToDeviceUnits(designRadius);
+        // designRadius is in design units; e.g. 8 becomes 12 pixels at 150% scaling. The DPI is
+        // read from a Graphics, since Mono's WinForms has no LogicalToDeviceUnits.
+        using var graphics = form.CreateGraphics();
+        var radius = (int)Math.Round(designRadius * graphics.DpiX / 96f);
         using var path = CreateRoundedRectPath(new Rectangle(0, 0, form.Width, form.Height), radius);
         form.Region?.Dispose();
         form.Region = new Region(path);

@@ -11,15 +11,3 @@ public enum DictationInsertVerdict
     Allowed,
     BlockedByPolicy,
 }
-
-/// <summary>
-/// Результат попытки вставки с учётом верификации. <see cref="SuccessUnconfirmed"/>
-/// означает, что вставка выполнена, но подтвердить её не удалось.
-/// </summary>
-public enum DictationPasteOutcome
-{
-    SuccessConfirmed,
-    SuccessUnconfirmed,
-    Failed,
-    BlockedByPolicy,
-}

@@ -15,7 +15,7 @@ public sealed class SubscriptionService
     /// </summary>
     private static readonly TimeSpan BlockedRefreshCooldown = TimeSpan.FromSeconds(60);
 
-    private readonly Func<CancellationToken, Task<GallaRiaApiClient.AccountInfo?>> _getAccountAsync;
+    private readonly Func<CancellationToken, Task<SayPlusApiClient.AccountInfo?>> _getAccountAsync;
     private readonly Func<bool> _isAuthenticated;
     private readonly Func<SubscriptionCache> _loadCache;
     private readonly Action<SubscriptionCache> _saveCache;
@@ -33,10 +33,10 @@ public sealed class SubscriptionService
     private DateTime? _blockedRefreshCooldownUntilUtc;
     private DateTime? _syncedAtWhenCooldownStarted;
 
-    public SubscriptionService(GallaRiaApiClient gallaRiaApiClient, SettingsService settings)
+    public SubscriptionService(SayPlusApiClient gallaRiaApiClient, SettingsService settings)
         : this(gallaRiaApiClient, settings, null) { }
 
-    public SubscriptionService(GallaRiaApiClient gallaRiaApiClient, SettingsService settings, Func<int>? freeRemaining)
+    public SubscriptionService(SayPlusApiClient gallaRiaApiClient, SettingsService settings, Func<int>? freeRemaining)
         : this(
             gallaRiaApiClient.GetAccountAsync,
             () => settings.LoadAuth().IsAuthenticated,
@@ -52,7 +52,7 @@ public sealed class SubscriptionService
     }
 
     internal SubscriptionService(
-        Func<CancellationToken, Task<GallaRiaApiClient.AccountInfo?>> getAccountAsync,
+        Func<CancellationToken, Task<SayPlusApiClient.AccountInfo?>> getAccountAsync,
         Func<bool> isAuthenticated,
         Func<SubscriptionCache> loadCache,
         Action<SubscriptionCache> saveCache,
@@ -71,7 +71,7 @@ public sealed class SubscriptionService
         _freeRemaining = freeRemaining ?? (static () => 0);
     }
 
-    public async Task<GallaRiaApiClient.AccountInfo?> SyncAsync(CancellationToken cancellationToken = default)
+    public async Task<SayPlusApiClient.AccountInfo?> SyncAsync(CancellationToken cancellationToken = default)
     {
         var account = await _getAccountAsync(cancellationToken);
         // A failed fetch leaves the previous cache untouched; the null return is how callers

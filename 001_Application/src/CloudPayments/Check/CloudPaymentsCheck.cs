@@ -13,7 +13,7 @@ public record CloudPaymentsCheckCommand(CloudPaymentsCheckInput Input) : IReques
 /// Checks a provider notification against the pending payment created at checkout. It returns 0
 /// when all checks pass, and otherwise the code of the first check that fails, in this order.
 /// </summary>
-public class CloudPaymentsCheckHandler(GallaRiaDbContext db)
+public class CloudPaymentsCheckHandler(SayPlusDbContext db)
     : IRequestHandler<CloudPaymentsCheckCommand, CloudPaymentsCheckResult>
 {
     public async Task<CloudPaymentsCheckResult> Handle(CloudPaymentsCheckCommand command, CancellationToken cancellationToken)

@@ -17,10 +17,10 @@ namespace Application.CloudPayments.Recurrent;
 /// </summary>
 public class CloudPaymentsRecurrentHandler : IRequestHandler<CloudPaymentsRecurrentCommand, CloudPaymentsRecurrentResult>
 {
-    private readonly GallaRiaDbContext _db;
+    private readonly SayPlusDbContext _db;
     private readonly ILogger<CloudPaymentsRecurrentHandler> _logger;
 
-    public CloudPaymentsRecurrentHandler(GallaRiaDbContext db, ILogger<CloudPaymentsRecurrentHandler> logger)
+    public CloudPaymentsRecurrentHandler(SayPlusDbContext db, ILogger<CloudPaymentsRecurrentHandler> logger)
     {
         _db = db;
         _logger = logger;

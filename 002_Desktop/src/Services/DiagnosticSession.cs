@@ -1,0 +1,193 @@
+namespace Desktop.Services;
+
+/// <summary>
+/// Живой журнал окна «Диагностика». Попытка диктовки (нажал → отпустил → итог) отслеживается
+/// всегда, а строки копятся, только пока окно открыто (между Start и Stop). Вызывается и из
+/// фоновых потоков, поэтому всё под блокировкой; обработчик получает весь текст журнала.
+/// </summary>
+public sealed class DiagnosticSession
+{
+    /// <summary>Старые строки отбрасываются, чтобы открытое надолго окно не росло без конца.</summary>
+    private const int MaxLines = 2000;
+
+    private readonly object _sync = new();
+    private readonly List<string> _lines = new();
+    private Action<string>? _onLogChanged;
+    private DateTime? _attemptStarted;
+    private DateTime? _released;
+    private int _attemptNumber;
+
+    public static DiagnosticSession Shared { get; } = new();
+
+    /// <summary>Текущее время; тесты подменяют его.</summary>
+    internal Func<DateTime> Now { get; set; } = () => DateTime.Now;
+
+    public bool IsCollecting
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return _onLogChanged is not null;
+            }
+        }
+    }
+
+    public bool HasOpenAttempt
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return _attemptStarted is not null;
+            }
+        }
+    }
+
+    public void Start(string header, Action<string> onLogChanged)
+    {
+        lock (_sync)
+        {
+            _lines.Clear();
+            _lines.Add(header.TrimEnd());
+            _lines.Add(string.Empty);
+            _onLogChanged = onLogChanged;
+        }
+
+        Publish();
+    }
+
+    public void Stop()
+    {
+        lock (_sync)
+        {
+            _onLogChanged = null;
+            _lines.Clear();
+        }
+    }
+
+    /// <summary>Новая попытка закрывает незакрытую прежнюю.</summary>
+    public void BeginAttempt(DateTime startedAt)
+    {
+        if (HasOpenAttempt)
+        {
+            EndAttempt();
+        }
+
+        int number;
+        lock (_sync)
+        {
+            _attemptStarted = startedAt;
+            _released = null;
+            number = ++_attemptNumber;
+        }
+
+        Append($"── попытка {number}, {startedAt:HH:mm:ss} ──");
+    }
+
+    public void MarkReleased()
+    {
+        lock (_sync)
+        {
+            if (_attemptStarted is not null && _released is null)
+            {
+                _released = Now();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Пишет длительность записи (до отпускания) и обработки (после него); повторный вызов без
+    /// открытой попытки ничего не делает.
+    /// </summary>
+    public void EndAttempt()
+    {
+        string summary;
+        lock (_sync)
+        {
+            if (_attemptStarted is not { } started)
+            {
+                return;
+            }
+
+            var now = Now();
+            summary = _released is { } released
+                ? $"итог: запись {Ms(released - started)} мс, обработка {Ms(now - released)} мс"
+                : $"итог: {Ms(now - started)} мс";
+            _attemptStarted = null;
+            _released = null;
+        }
+
+        Append(summary);
+    }
+
+    public void Line(string text)
+    {
+        string prefix;
+        lock (_sync)
+        {
+            if (_onLogChanged is null)
+            {
+                return;
+            }
+
+            var now = Now();
+            prefix = _attemptStarted is { } started
+                ? $"{now:HH:mm:ss.fff} +{Ms(now - started)} мс  "
+                : $"{now:HH:mm:ss.fff}  ";
+        }
+
+        Append(prefix + text);
+    }
+
+    public void Line(string text, Exception ex)
+    {
+        Line(text + ": " + ex.GetType().Name + ": " + (ex.InnerException?.Message ?? ex.Message));
+    }
+
+    /// <summary>Текст журнала, как его видит окно.</summary>
+    public string Text
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return string.Join(Environment.NewLine, _lines);
+            }
+        }
+    }
+
+    private void Append(string line)
+    {
+        lock (_sync)
+        {
+            if (_onLogChanged is null)
+            {
+                return;
+            }
+
+            _lines.Add(line);
+            if (_lines.Count > MaxLines)
+            {
+                _lines.RemoveRange(0, _lines.Count - MaxLines);
+            }
+        }
+
+        Publish();
+    }
+
+    private void Publish()
+    {
+        Action<string>? handler;
+        string text;
+        lock (_sync)
+        {
+            handler = _onLogChanged;
+            text = string.Join(Environment.NewLine, _lines);
+        }
+
+        handler?.Invoke(text);
+    }
+
+    private static long Ms(TimeSpan span) => Math.Max(0L, (long)span.TotalMilliseconds);
+}
