@@ -14,7 +14,7 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
     private const int CardRadius = 12;
     private const int PanelWidth = 236;
 
-    private readonly FlowLayoutPanel _modesRow;
+    private readonly Panel _modesRow;
     private readonly Label _hintLabel;
     private readonly Button _dictionaryButton;
     private readonly MicButton _micButton;
@@ -33,12 +33,10 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
         Text = "Панель диктовки";
         ClientSize = new Size(PanelWidth, 132);
 
-        _modesRow = new FlowLayoutPanel
+        _modesRow = new Panel
         {
             Location = new Point(0, 10),
             Size = new Size(PanelWidth, 48),
-            FlowDirection = FlowDirection.LeftToRight,
-            WrapContents = false,
             BackColor = CardBack
         };
         _hintLabel = new Label
@@ -46,7 +44,8 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
             Location = new Point(0, 62),
             Size = new Size(PanelWidth, 18),
             TextAlign = ContentAlignment.MiddleCenter,
-            ForeColor = CardMuted
+            ForeColor = CardMuted,
+            BackColor = CardBack
         };
         _dictionaryButton = new Button
         {
@@ -116,16 +115,22 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
         _items.Clear();
         foreach (var mode in modes)
         {
-            var item = new DictationModeItemControl(mode) { Margin = new Padding(6, 0, 6, 0) };
+            var item = new DictationModeItemControl(mode);
             item.Click += (_, _) => ModeChosen?.Invoke(this, item.ModeId);
             TrackPointer(item);
             _items.Add(item);
             _modesRow.Controls.Add(item);
         }
 
-        // Плитки по центру строки: слева отступ на половину свободного места.
-        var width = _items.Sum(i => i.GetPreferredSize(Size.Empty).Width + i.Margin.Horizontal);
-        _modesRow.Padding = new Padding(Math.Max(0, (PanelWidth - width) / 2), 0, 0, 0);
+        // Плитки в ряд по центру, с промежутком 12 px.
+        const int spacing = 12;
+        var sizes = _items.Select(i => i.GetPreferredSize(Size.Empty)).ToList();
+        var x = Math.Max(0, (PanelWidth - sizes.Sum(size => size.Width) - spacing * (sizes.Count - 1)) / 2);
+        for (var i = 0; i < _items.Count; i++)
+        {
+            _items[i].Location = new Point(x, 0);
+            x += sizes[i].Width + spacing;
+        }
     }
 
     /// <summary>Вход и уход указателя с формы и всех её детей; сервис по ним решает, прятать ли панель.</summary>

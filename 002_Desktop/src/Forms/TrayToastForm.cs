@@ -34,13 +34,14 @@ public sealed class TrayToastForm : OverlayForm
             Location = new Point(16, 12),
             Size = new Size(CardWidth - 56, 22)
         };
+        var messageSize = TextRenderer.MeasureText(
+            message, Font, new Size(CardWidth - 32, int.MaxValue), TextFormatFlags.WordBreak);
         var messageLabel = new Label
         {
             Text = message,
             ForeColor = Color.FromArgb(200, 200, 200),
             Location = new Point(16, 38),
-            MaximumSize = new Size(CardWidth - 32, 0),
-            AutoSize = true
+            Size = new Size(CardWidth - 32, messageSize.Height + 4)
         };
         var closeButton = new CloseGlyphButtonControl
         {

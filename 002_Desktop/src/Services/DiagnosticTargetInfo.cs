@@ -1,4 +1,3 @@
-using Application.Abstractions;
 using Desktop.Helpers;
 
 namespace Desktop.Services;
