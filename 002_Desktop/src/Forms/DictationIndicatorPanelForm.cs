@@ -12,7 +12,8 @@ namespace Desktop.Forms;
 public sealed class DictationIndicatorPanelForm : OverlayForm
 {
     private const int CardRadius = 12;
-    private const int PanelWidth = 236;
+    private const int PanelWidth = 256;
+    private const int TileWidth = 76;
 
     private readonly Panel _modesRow;
     private readonly Label _hintLabel;
@@ -115,7 +116,8 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
         _items.Clear();
         foreach (var mode in modes)
         {
-            var item = new DictationModeItemControl(mode);
+            // Плитки одной ширины: подгонка AutoSize по содержимому в Mono даёт слишком широкие.
+            var item = new DictationModeItemControl(mode) { AutoSize = false, Size = new Size(TileWidth, 46) };
             item.Click += (_, _) => ModeChosen?.Invoke(this, item.ModeId);
             TrackPointer(item);
             _items.Add(item);
@@ -123,13 +125,12 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
         }
 
         // Плитки в ряд по центру, с промежутком 12 px.
-        const int spacing = 12;
-        var sizes = _items.Select(i => i.GetPreferredSize(Size.Empty)).ToList();
-        var x = Math.Max(0, (PanelWidth - sizes.Sum(size => size.Width) - spacing * (sizes.Count - 1)) / 2);
-        for (var i = 0; i < _items.Count; i++)
+        const int spacing = 8;
+        var x = Math.Max(0, (PanelWidth - _items.Count * (TileWidth + spacing) + spacing) / 2);
+        foreach (var item in _items)
         {
-            _items[i].Location = new Point(x, 0);
-            x += sizes[i].Width + spacing;
+            item.Location = new Point(x, 0);
+            x += TileWidth + spacing;
         }
     }
 
