@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using Desktop.Forms;
 using Desktop.Helpers;
 using Desktop.Models;
