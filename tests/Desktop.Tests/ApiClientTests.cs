@@ -8,8 +8,9 @@ using Xunit;
 namespace Desktop.Tests;
 
 /// <summary>
-/// Against the real server on the desktop's Api:BaseUrl (CI starts it in Development, where
-/// mail goes to 004_Api/mail-pickup), with PostgreSQL on localhost for the plan states.
+/// Against the real server on the desktop's Api:BaseUrl, started by tests/run-all.sh: its mail
+/// pickup folder is SAYPLUS_TEST_PICKUP (else 004_Api/mail-pickup of a Development run) and its
+/// database the one in ConnectionStrings__Default (else sayplus), where the plan states are set.
 /// </summary>
 public sealed class ApiClientTests
 {
@@ -121,12 +122,17 @@ public sealed class ApiClientTests
     /// <summary>The newest pickup mail to the address holds the PIN in its base64 body.</summary>
     private static string ReadPinFromMail(string email)
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "004_Api")))
-            dir = dir.Parent;
-        Assert.NotNull(dir);
+        var pickup = Environment.GetEnvironmentVariable("SAYPLUS_TEST_PICKUP");
+        if (string.IsNullOrEmpty(pickup))
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "004_Api")))
+                dir = dir.Parent;
+            Assert.NotNull(dir);
+            pickup = Path.Combine(dir!.FullName, "004_Api", "mail-pickup");
+        }
 
-        var mail = new DirectoryInfo(Path.Combine(dir!.FullName, "004_Api", "mail-pickup"))
+        var mail = new DirectoryInfo(pickup)
             .GetFiles("*.eml")
             .OrderByDescending(f => f.LastWriteTimeUtc)
             .Select(f => File.ReadAllText(f.FullName))
@@ -138,7 +144,10 @@ public sealed class ApiClientTests
 
     private static void RunSql(string sql, string email)
     {
-        var psql = new ProcessStartInfo("psql", "-h localhost -U postgres -d sayplus -v ON_ERROR_STOP=1 -v email=" + email)
+        var database = Regex.Match(Environment.GetEnvironmentVariable("ConnectionStrings__Default") ?? string.Empty, "Database=([^;]+)");
+        var psql = new ProcessStartInfo(
+            "psql",
+            "-h localhost -U postgres -d " + (database.Success ? database.Groups[1].Value : "sayplus") + " -v ON_ERROR_STOP=1 -v email=" + email)
         {
             UseShellExecute = false,
             RedirectStandardInput = true,

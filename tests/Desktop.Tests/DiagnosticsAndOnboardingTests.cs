@@ -35,7 +35,7 @@ public sealed class DiagnosticSessionTests
         Assert.False(session.HasOpenAttempt);
         Assert.StartsWith("снимок", _log);
         Assert.Contains("+500 мс  запись началась", _log);
-        Assert.EndsWith("итог: запись 2000 мс, обработка 300 мс", _log);
+        Assert.EndsWith("длительность: запись 2000 мс, обработка 300 мс", _log);
 
         // A second end has no attempt to close and writes nothing.
         var before = _log;
@@ -52,7 +52,7 @@ public sealed class DiagnosticSessionTests
         session.BeginAttempt(_now);
 
         Assert.True(session.HasOpenAttempt);
-        Assert.Contains("итог: 3000 мс", _log);
+        Assert.Contains("длительность: 3000 мс", _log);
         Assert.Contains("попытка 2", _log);
     }
 

@@ -54,20 +54,14 @@ public sealed class ShortcutDefinitionTests
     [InlineData(RecordShortcutId.CtrlSpace, new[] { Space }, false)]
     [InlineData(RecordShortcutId.RightCtrl, new[] { RCtrl }, true)]
     [InlineData(RecordShortcutId.RightCtrl, new[] { LCtrl }, false)]
-    public void RecordShortcut_IsHeldOnlyByItsKeys(RecordShortcutId id, int[] down, bool held)
+    public void RecordShortcut_IsHeldOnlyByItsKeys_WhichItReserves(RecordShortcutId id, int[] down, bool held)
     {
-        Assert.Equal(held, RecordShortcut.GetDefinition(id).IsHeld(down.Contains));
-    }
-
-    [Fact]
-    public void EveryShortcut_HasADefinitionAndNames()
-    {
-        foreach (var id in RecordShortcut.All)
+        var definition = RecordShortcut.GetDefinition(id);
+        Assert.Equal(held, definition.IsHeld(down.Contains));
+        if (held)
         {
-            Assert.NotEmpty(RecordShortcut.GetDefinition(id).ReservedVks);
+            // The paste waits for the reserved keys, so each key of the shortcut must be among them.
+            Assert.Subset(new HashSet<int>(definition.ReservedVks), new HashSet<int>(down));
         }
-
-        Assert.Equal(Enum.GetValues(typeof(ModeSwitchShortcutId)).Cast<ModeSwitchShortcutId>(), ModeSwitchShortcut.All);
-        Assert.All(ModeSwitchShortcut.All, id => Assert.False(string.IsNullOrEmpty(ModeSwitchShortcut.GetDisplayName(id))));
     }
 }

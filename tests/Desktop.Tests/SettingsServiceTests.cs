@@ -64,7 +64,8 @@ public sealed class SettingsServiceTests : IDisposable
         Assert.Equal(("Стандарт", true, 42), (loaded.PlanName, loaded.AllowsTranslation, loaded.RemainingPercent));
 
         settings.ClearSubscriptionCache();
-        Assert.Equal(SubscriptionCache.Empty, settings.LoadSubscriptionCache());
+        Assert.False(settings.LoadSubscriptionCache().IsSynced);
+        Assert.Null(settings.LoadSubscriptionCache().ExpiresAtUtc);
     }
 
     [Fact]

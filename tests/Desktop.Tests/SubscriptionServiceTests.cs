@@ -8,7 +8,8 @@ namespace Desktop.Tests;
 public sealed class SubscriptionServiceTests : IDisposable
 {
     private readonly TestRegistry _registry = new();
-    private SubscriptionCache _cache = SubscriptionCache.Empty;
+    private static readonly SubscriptionCache Unsynced = new(null, null, null, false, null);
+    private SubscriptionCache _cache = Unsynced;
     private int _serverCalls;
 
     private SubscriptionService Create(Func<SayPlusApiClient.AccountInfo?> server, int freeRemaining = 0) =>
@@ -21,7 +22,7 @@ public sealed class SubscriptionServiceTests : IDisposable
             () => true,
             () => _cache,
             cache => _cache = cache,
-            () => _cache = SubscriptionCache.Empty,
+            () => _cache = Unsynced,
             () => _cache.SyncedAtUtc,
             () => freeRemaining);
 

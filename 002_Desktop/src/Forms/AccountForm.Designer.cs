@@ -72,6 +72,8 @@ partial class AccountForm
         rootLayout.Dock = System.Windows.Forms.DockStyle.Fill;
         rootLayout.Name = "rootLayout";
         rootLayout.Padding = new System.Windows.Forms.Padding(24);
+        // The form's least width, kept by the layout too: Mono gives column-spanning rows no width.
+        rootLayout.MinimumSize = new System.Drawing.Size(404, 0);
         rootLayout.RowCount = 7;
         rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
         rootLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));

@@ -64,6 +64,7 @@ public sealed class DictationFallbackForm : Form
             Text = CopyText,
             Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
             ForeColor = Color.White,
+            Margin = new Padding(0, 0, 8, 0),
             Padding = new Padding(18, 5, 18, 5),
             CornerRadius = 16,
             PillBackColor = Color.FromArgb(185, 103, 127),
@@ -73,7 +74,7 @@ public sealed class DictationFallbackForm : Form
         _copy.Size = new Size(_copy.GetPreferredSize(Size.Empty).Width + 24, 32);
         _copy.Click += (_, _) => CopyToClipboard();
 
-        var close = new CloseGlyphButtonControl { Size = new Size(30, 30), BackColor = CardBackground };
+        var close = new CloseGlyphButtonControl { Size = new Size(30, 30), BackColor = CardBackground, Margin = new Padding(0, 1, 0, 0) };
         close.Click += (_, _) => CloseImmediately();
 
         var footer = new FlowLayoutPanel

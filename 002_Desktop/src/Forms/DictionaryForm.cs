@@ -729,7 +729,7 @@ public sealed class DictionaryForm : Form
             // The file is created first so the shell always has something to open. Any failure,
             // including a missing file association, is shown as a status.
             _userWords.EnsureFileExists();
-            Process.Start(new ProcessStartInfo(_userWords.FilePath) { UseShellExecute = true });
+            Helpers.ShellOpener.Open(_userWords.FilePath);
         }
         catch (Exception ex)
         {

@@ -645,10 +645,10 @@ public partial class MainForm : Form
 
         lines.Add(_updateAvailable ? "Доступно обновление" : hint);
         var tooltip = string.Join("\n", lines);
-        // NotifyIcon.Text throws when given more than 127 characters, so the joined tooltip is cut
-        // at that length. For example, a 140-character tooltip becomes its first 127 characters,
+        // NotifyIcon.Text on .NET Framework throws when given more than 63 characters, so the joined
+        // tooltip is cut at that length. For example, a 70-character tooltip becomes its first 63 characters,
         // which can split the last line.
-        return tooltip.Length <= 127 ? tooltip : tooltip[..127];
+        return tooltip.Length <= 63 ? tooltip : tooltip[..63];
     }
 
     private void ApplySessionToListeningForm()
@@ -668,6 +668,9 @@ public partial class MainForm : Form
         if (!IsHandleCreated)
         {
             CreateHandle();
+            // Mono's WinForms ticks no Timer until the main form has loaded, which its
+            // OnCreateControl marks; this form is never shown, so it is called here.
+            OnCreateControl();
         }
 
         // The form may become visible only while exiting, so a Show call from WinForms or the
@@ -1997,10 +2000,7 @@ public partial class MainForm : Form
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Config.WebSettings.HelpUrl)
-            {
-                UseShellExecute = true
-            });
+            ShellOpener.Open(Config.WebSettings.HelpUrl);
         }
         catch (Exception ex)
         {

@@ -513,9 +513,8 @@ public sealed class PaywallForm : Form
                 return;
             }
 
-            // UseShellExecute is required so the URL opens in the default browser rather than
-            // being run as an executable.
-            Process.Start(new ProcessStartInfo(WebBrowserLoginClient.BuildBrowserLoginUrl(loginCode)) { UseShellExecute = true });
+            // The URL opens in the default browser rather than being run as an executable.
+            ShellOpener.Open(WebBrowserLoginClient.BuildBrowserLoginUrl(loginCode));
             // Close disposes the form, which is why the finally block checks IsDisposed before
             // restoring the button.
             Close();

@@ -10,8 +10,6 @@ public sealed record SubscriptionCache(
     bool AllowsTranslation,
     int? RemainingPercent)
 {
-    public static SubscriptionCache Empty { get; } = new(null, null, null, false, null);
-
     /// <summary>True once a server answer has been stored.</summary>
     public bool IsSynced => SyncedAtUtc != null;
 }

@@ -112,8 +112,8 @@ public sealed class DiagnosticSession
 
             var now = Now();
             summary = _released is { } released
-                ? $"итог: запись {Ms(released - started)} мс, обработка {Ms(now - released)} мс"
-                : $"итог: {Ms(now - started)} мс";
+                ? $"длительность: запись {Ms(released - started)} мс, обработка {Ms(now - released)} мс"
+                : $"длительность: {Ms(now - started)} мс";
             _attemptStarted = null;
             _released = null;
         }

@@ -33,6 +33,7 @@ public sealed class HotkeyService : IDisposable
     /// <summary>Неназначенная клавиша: её нажатие до отпускания Win не даёт открыться меню «Пуск».</summary>
     private const byte VkMaskKey = 0xE8;
     private const int KeyEventFKeyUp = 0x0002;
+    private const int LlkhfInjected = 0x10;
     private const int ModeSwitchHotkeyId = 0x4D31;
 
     private readonly SynchronizationContext? _syncContext;
@@ -264,8 +265,10 @@ public sealed class HotkeyService : IDisposable
         {
             var message = (int)wParam;
             var vk = Marshal.ReadInt32(lParam);
+            // Keys sent by the program itself (the paste, the Start-menu mask) are not the user's.
+            var injected = (Marshal.ReadInt32(lParam, 8) & LlkhfInjected) != 0;
             var down = message is WmKeyDown or WmSysKeyDown;
-            if ((down || message is WmKeyUp or WmSysKeyUp) && vk != VkMaskKey && OnKey(vk, down))
+            if ((down || message is WmKeyUp or WmSysKeyUp) && !injected && OnKey(vk, down))
             {
                 return 1;
             }

@@ -50,7 +50,7 @@ public static class MachineSnapshotFormatter
         text.AppendLine($"{Config.AppInfo.ProductName} {snapshot.AppVersion}, снимок {snapshot.CapturedAt:yyyy-MM-dd HH:mm:ss}");
         text.AppendLine("Система: " + snapshot.OsDescription + (snapshot.Is64BitProcess ? ", 64 бита" : ", 32 бита"));
         text.AppendLine("Среда: " + snapshot.Runtime);
-        text.AppendLine("Язык: " + snapshot.Culture);
+        text.AppendLine("Язык: " + (snapshot.Culture.Length == 0 ? "не задан" : snapshot.Culture));
         text.AppendLine("Экраны: " + (snapshot.Screens.Count == 0 ? "нет" : string.Join("; ", snapshot.Screens)));
         text.AppendLine("Модель: " + (snapshot.ModelInstalled ? "установлена" : "не установлена"));
         text.AppendLine("Запись: " + snapshot.RecordShortcut);

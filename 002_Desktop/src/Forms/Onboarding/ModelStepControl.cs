@@ -10,7 +10,15 @@ public sealed class ModelStepControl : OnboardingStepControl
     {
         Column.Controls.Add(CreateText(
             "Модель GigaAM v3 распознаёт речь прямо на компьютере, без интернета. Её нужно скачать один раз."));
-        Card = new SpeechModelCard { Margin = new Padding(0, 4, 0, 0) };
+        // Как в настройках: ширина колонки задана явно, без подгонки AutoSize.
+        Card = new SpeechModelCard
+        {
+            AutoSize = false,
+            Size = new Size(460, 108),
+            Padding = new Padding(12),
+            BackColor = Color.FromArgb(248, 248, 248),
+            Margin = new Padding(0, 4, 0, 0)
+        };
         Column.Controls.Add(Card);
     }
 
