@@ -136,8 +136,9 @@ public sealed class ModelService : IDisposable
         {
             // Cleared before the task completes, so awaiting callers already see the new state.
             _downloadTask = null;
-            _downloadCts?.Dispose();
+            var cts = _downloadCts;
             _downloadCts = null;
+            cts?.Dispose();
             RaiseStateChanged();
         }
     }
