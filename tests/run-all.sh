@@ -10,9 +10,9 @@ dotnet test tests/Api.Tests --no-build -nologo
 
 # The desktop's API-client tests talk to a real server, with its own database and mail pickup folder.
 pickup=$(mktemp -d)
-ConnectionStrings__Default="Host=localhost;Port=5432;Database=sayplus_desktop_tests;Username=postgres;Password=postgres" \
+export ConnectionStrings__Default="Host=localhost;Port=5432;Database=sayplus_desktop_tests;Username=postgres;Password=postgres"
 Email__PickupDirectory="$pickup" ASPNETCORE_ENVIRONMENT=Development \
-  dotnet run --project 004_Api --no-build --no-launch-profile >"$pickup/server.log" 2>&1 &
+  bash -c 'cd 004_Api && exec dotnet bin/Debug/net10.0/Api.dll' >"$pickup/server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 1 60); do
