@@ -68,10 +68,15 @@ public sealed class ModelService : IDisposable
             return _downloadTask;
         }
 
-        _downloadCts = new CancellationTokenSource();
-        _downloadTask = DownloadCoreAsync(_downloadCts.Token);
+        var cts = new CancellationTokenSource();
+        _downloadCts = cts;
+        // Started only once stored, so its finally always clears this download, never before it is set.
+        var start = new Task<Task>(() => DownloadCoreAsync(cts.Token));
+        _downloadTask = start.Unwrap();
+        var download = _downloadTask;
+        start.Start(TaskScheduler.Default);
         RaiseStateChanged();
-        return _downloadTask;
+        return download;
     }
 
     public void CancelDownload()
@@ -113,8 +118,6 @@ public sealed class ModelService : IDisposable
 
     private async Task DownloadCoreAsync(CancellationToken cancellationToken)
     {
-        // Yields first, so the task is stored in _downloadTask before its finally can clear it.
-        await Task.Yield();
         var partPath = ModelPath + ".part";
         try
         {
