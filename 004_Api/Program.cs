@@ -23,7 +23,6 @@ builder.Services.AddDbContext<SayPlusDbContext>((services, options) =>
 // Lockout agrees with ValidatePinCodeHandler: five wrong PINs lock the account for 15 minutes.
 builder.Services.AddIdentityCore<AppUser>(options =>
     {
-        options.Lockout.AllowedForNewUsers = true;
         options.Lockout.MaxFailedAccessAttempts = 5;
         options.Lockout.DefaultLockoutTimeSpan = TimeSpan.FromMinutes(15);
     })
@@ -42,7 +41,6 @@ builder.Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationSc
             ValidIssuer = configuration["Jwt:Issuer"],
             ValidAudience = configuration["Jwt:Audience"],
             IssuerSigningKey = JwtService.GetSigningKey(configuration),
-            ClockSkew = TimeSpan.FromMinutes(1),
         };
     });
 builder.Services.AddAuthorization();

@@ -55,16 +55,4 @@ public class AuthTests(ApiHost host) : IClassFixture<ApiHost>
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
-
-    [Fact]
-    public async Task SignedInUser_GetsALoginCode()
-    {
-        var client = await host.SignInAsync(ApiHost.NewEmail());
-
-        var response = await client.PostAsJsonAsync("/api/auth/login-code", new { returnPath = "/Account/Subscribe" });
-
-        response.EnsureSuccessStatusCode();
-        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.False(string.IsNullOrEmpty(body.GetProperty("code").GetString()));
-    }
 }

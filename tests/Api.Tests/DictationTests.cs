@@ -16,12 +16,14 @@ public class DictationTests(ApiHost host) : IClassFixture<ApiHost>
         var email = ApiHost.NewEmail();
         var client = await host.SignInAsync(email);
 
-        var response = await client.PostAsJsonAsync("/api/transform", Cleanup("ну привет как дела"));
+        var response = await client.PostAsJsonAsync("/api/transform", Cleanup("ну запушь ветку в гитхап"));
 
         response.EnsureSuccessStatusCode();
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Contains("привет как дела", body.GetProperty("text").GetString(), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(JsonValueKind.Array, body.GetProperty("doubts").ValueKind);
+        Assert.Contains("запушь ветку в гитхап", body.GetProperty("text").GetString(), StringComparison.OrdinalIgnoreCase);
+        // The dictionary reaches the prompt, and the word that sounds like its term comes back as a doubt.
+        var doubt = Assert.Single(body.GetProperty("doubts").EnumerateArray());
+        Assert.Equal(("гитхап", "GitHub"), (doubt.GetProperty("source").GetString(), doubt.GetProperty("alternatives")[0].GetString()));
         var userId = await host.UserIdAsync(email);
         await host.WithDbAsync(async db => Assert.True(await db.Usages.Where(u => u.UserId == userId).SumAsync(u => u.TotalTokens) > 0));
     }

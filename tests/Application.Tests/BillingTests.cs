@@ -1,13 +1,10 @@
 using Application.Accounts;
 using Application.Billing;
 using Application.CloudPayments;
-using Application.CloudPayments.Pay;
 using Application.Subscriptions;
 using Data;
 using Domain;
-using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Application.Tests;
@@ -116,38 +113,6 @@ public class BillingTests(PgDatabase pg) : IClassFixture<PgDatabase>
 
         Assert.True((await AccountSmartEditQuotaQuery.GetAsync(db, userId, CancellationToken.None)).IsLimitReached);
         Assert.True((await AccountTokenQuotaQuery.GetAsync(db, userId, CancellationToken.None)).IsLimitReached);
-    }
-
-    [Fact]
-    public async Task CheckoutThenPayWebhook_MarksPaymentPaidAndActivatesPlan()
-    {
-        var userId = Guid.NewGuid();
-        await using var services = pg.Services();
-        CloudPaymentsCheckoutResult checkout;
-        using (var scope = services.CreateScope())
-        {
-            checkout = await scope.ServiceProvider.GetRequiredService<CloudPaymentsCheckoutService>()
-                .StartCheckoutAsync(userId, PlanType.Pro, BillingPeriod.Yearly);
-        }
-
-        var body = $"TransactionId=777&Amount={checkout.Amount:0.00}&Currency=RUB&InvoiceId={checkout.ExternalId}"
-                   + $"&AccountId={checkout.AccountId}&SubscriptionId=sc_777&Status=Completed&OperationType=Payment&Email=a%40b.ru";
-        var input = CloudPaymentsFormParser.ParsePayInput(body);
-        using (var scope = services.CreateScope())
-        {
-            var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
-            Assert.Equal(0, (await mediator.Send(new CloudPaymentsPayCommand(input))).Code);
-            // A repeated notice is ignored and does not extend the subscription again.
-            await mediator.Send(new CloudPaymentsPayCommand(input));
-        }
-
-        await using var db = pg.NewContext();
-        var payment = await db.Payments.SingleAsync(p => p.Id == checkout.PaymentId);
-        var subscription = await db.Subscriptions.SingleAsync(s => s.UserId == userId);
-        Assert.Equal((PaymentStatus.Paid, "777", subscription.Id), (payment.Status, payment.ProviderPaymentId, payment.SubscriptionId!.Value));
-        Assert.Equal((PlanType.Pro, "sc_777"), (subscription.PlanId, subscription.ProviderSubscriptionId));
-        Assert.Equal(subscription.StartedAt.AddYears(1), subscription.ExpiresAt);
-        Assert.Equal(PlanCatalogPrices.ProYearlyMinor, payment.AmountMinor);
     }
 }
 

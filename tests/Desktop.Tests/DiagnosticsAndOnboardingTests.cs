@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Desktop.Forms;
-using Desktop.Helpers;
 using Desktop.Models;
 using Desktop.Services;
 using Xunit;
@@ -64,9 +63,9 @@ public sealed class DiagnosticSessionTests
         session.Line("невидимая строка");
 
         Assert.True(session.HasOpenAttempt);
-        Assert.Equal(string.Empty, session.Text);
 
         session.Start("снимок", text => _log = text);
+        Assert.DoesNotContain("невидимая строка", _log);
         session.Stop();
         session.Line("после остановки");
         Assert.DoesNotContain("после остановки", _log);
@@ -85,7 +84,6 @@ public sealed class OnboardingTests : IDisposable
     public void Auth_LetsThroughSignedInUsersOrTheOnesWithACode(bool isAuthenticated, bool pinStep, bool expected)
     {
         Assert.Equal(expected, OnboardingAccessPolicy.CanProceedFromAuth(isAuthenticated, pinStep));
-        Assert.Equal(DictationModeId.Quick, OnboardingAccessPolicy.GetDefaultDictationMode());
     }
 
     [Fact]

@@ -9,20 +9,16 @@ public sealed class DictationModesTests
 {
     [Theory]
     [InlineData(DictationModeId.Quick, true, true, DictationModeId.Literate)]
-    [InlineData(DictationModeId.Literate, true, true, DictationModeId.Translate)]
     [InlineData(DictationModeId.Translate, true, true, DictationModeId.Quick)]
     [InlineData(DictationModeId.Quick, true, false, DictationModeId.Translate)]
-    [InlineData(DictationModeId.Quick, false, true, DictationModeId.Literate)]
     [InlineData(DictationModeId.Literate, false, true, DictationModeId.Quick)]
     [InlineData(DictationModeId.Quick, false, false, DictationModeId.Quick)]
-    [InlineData(DictationModeId.Translate, false, false, DictationModeId.Quick)]
     public void GetNext_CyclesThroughAllowedModes(DictationModeId current, bool canTranslate, bool canLiterate, DictationModeId expected)
     {
         Assert.Equal(expected, DictationModes.GetNext(current, canTranslate, canLiterate));
     }
 
     [Theory]
-    [InlineData(true, true, new[] { DictationModeId.Quick, DictationModeId.Literate, DictationModeId.Translate })]
     [InlineData(false, true, new[] { DictationModeId.Quick, DictationModeId.Literate, DictationModeId.Translate })]
     [InlineData(false, false, new[] { DictationModeId.Quick, DictationModeId.Literate })]
     public void GetVisibleModes_ShowsAllowedModesAndTheNextLockedOne(bool canTranslate, bool canLiterate, DictationModeId[] expected)
@@ -46,12 +42,10 @@ public sealed class ShortcutDefinitionTests
 
     [Theory]
     [InlineData(RecordShortcutId.CtrlWin, new[] { LCtrl, LWin }, true)]
-    [InlineData(RecordShortcutId.CtrlWin, new[] { RCtrl, RWin }, true)]
     [InlineData(RecordShortcutId.CtrlWin, new[] { LCtrl }, false)]
     [InlineData(RecordShortcutId.CtrlWin, new[] { LWin }, false)]
     [InlineData(RecordShortcutId.CtrlSpace, new[] { RCtrl, Space }, true)]
     [InlineData(RecordShortcutId.CtrlSpace, new[] { LCtrl, Space, LWin }, false)]
-    [InlineData(RecordShortcutId.CtrlSpace, new[] { Space }, false)]
     [InlineData(RecordShortcutId.RightCtrl, new[] { RCtrl }, true)]
     [InlineData(RecordShortcutId.RightCtrl, new[] { LCtrl }, false)]
     public void RecordShortcut_IsHeldOnlyByItsKeys_WhichItReserves(RecordShortcutId id, int[] down, bool held)

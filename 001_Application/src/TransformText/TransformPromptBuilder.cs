@@ -312,10 +312,10 @@ public static class TransformPromptBuilder
                     : CleanupSystem
                 : "Верни исходный текст без изменений.\n\nВерни только итоговый текст. Без пояснений, без кавычек, без префиксов.";
 
-        // Because this also requires translation, Full cleanup without translation never receives
-        // the terms list, even though CleanupSystem contains the marker.
+        // Full cleanup, with or without translation, gets the terms block before its formatting
+        // rules; Lean and raw translation already hold it.
         if (variant == PromptVariantId.Lean == false
-            && is_translation && terms is { Count: > 0 }
+            && is_cleanup && terms is { Count: > 0 }
             && system.Contains(Phase2Marker, StringComparison.Ordinal))
         {
             system = system.Replace(

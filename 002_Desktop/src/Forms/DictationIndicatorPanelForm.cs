@@ -124,7 +124,7 @@ public sealed class DictationIndicatorPanelForm : OverlayForm
             _modesRow.Controls.Add(item);
         }
 
-        // Плитки в ряд по центру, с промежутком 12 px.
+        // Плитки в ряд по центру, с промежутком 8 px.
         const int spacing = 8;
         var x = Math.Max(0, (PanelWidth - _items.Count * (TileWidth + spacing) + spacing) / 2);
         foreach (var item in _items)

@@ -1603,7 +1603,7 @@ public partial class MainForm : Form
             RunOnUiThread(() => ShowTrayToast(AudioSecondsLimitMessages.Body));
             return (await TranscribeLocallyAsync(wav), false);
         }
-        catch (Exception ex) when (ex is SayPlusApiException || _sayPlusApiClient.IsUnauthorizedException(ex))
+        catch (SayPlusApiException ex)
         {
             // A refusal such as an expired sign-in is left to the cleanup step, which signs in
             // again; the sound itself is recognized here.

@@ -7,9 +7,6 @@ namespace Desktop.Services;
 /// </summary>
 public sealed class DiagnosticSession
 {
-    /// <summary>Старые строки отбрасываются, чтобы открытое надолго окно не росло без конца.</summary>
-    private const int MaxLines = 2000;
-
     private readonly object _sync = new();
     private readonly List<string> _lines = new();
     private Action<string>? _onLogChanged;
@@ -21,17 +18,6 @@ public sealed class DiagnosticSession
 
     /// <summary>Текущее время; тесты подменяют его.</summary>
     internal Func<DateTime> Now { get; set; } = () => DateTime.Now;
-
-    public bool IsCollecting
-    {
-        get
-        {
-            lock (_sync)
-            {
-                return _onLogChanged is not null;
-            }
-        }
-    }
 
     public bool HasOpenAttempt
     {
@@ -145,18 +131,6 @@ public sealed class DiagnosticSession
         Line(text + ": " + ex.GetType().Name + ": " + (ex.InnerException?.Message ?? ex.Message));
     }
 
-    /// <summary>Текст журнала, как его видит окно.</summary>
-    public string Text
-    {
-        get
-        {
-            lock (_sync)
-            {
-                return string.Join(Environment.NewLine, _lines);
-            }
-        }
-    }
-
     private void Append(string line)
     {
         lock (_sync)
@@ -167,10 +141,6 @@ public sealed class DiagnosticSession
             }
 
             _lines.Add(line);
-            if (_lines.Count > MaxLines)
-            {
-                _lines.RemoveRange(0, _lines.Count - MaxLines);
-            }
         }
 
         Publish();

@@ -61,9 +61,6 @@ public sealed class HotkeyService : IDisposable
 
     private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
-    /// <summary>Хук клавиатуры установлен: сочетание записи работает в любом окне.</summary>
-    public bool IsHookInstalled => _hook != 0;
-
     public void ApplyShortcut(RecordShortcutId id)
     {
         lock (_sync)

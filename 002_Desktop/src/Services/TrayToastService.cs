@@ -1,5 +1,4 @@
 using Desktop.Forms;
-using Desktop.Helpers;
 
 namespace Desktop.Services;
 
@@ -9,7 +8,7 @@ public sealed class TrayToastService
     /// The default lifetime of 20 seconds suits reminders; callers pass a shorter duration for
     /// other messages.
     /// </summary>
-    private const int ReminderDurationMs = ToastDurations.ReminderMs;
+    private const int ReminderDurationMs = 20000;
 
     private TrayToastForm? _current;
 

@@ -55,6 +55,9 @@ public sealed class WebTests(WebHost host) : IClassFixture<WebHost>
         Assert.Equal(PlanType.Standard, subscription.PlanId);
         Assert.True(subscription.AutoRenewEnabled);
         Assert.InRange(subscription.ExpiresAt, DateTime.UtcNow.AddMonths(1).AddMinutes(-1), DateTime.UtcNow.AddMonths(1));
+        // A repeated notice is answered but does not extend the subscription again.
+        Assert.Equal(0, await CodeAsync(await NotifyAsync("pay", body)));
+        Assert.Equal(subscription.ExpiresAt, (await Db(db => db.Subscriptions.SingleAsync(s => s.UserId == userId))).ExpiresAt);
 
         var payments = await browser.GetStringAsync("/Account/Payments");
         Assert.Contains("990.00 RUB", payments);
