@@ -39,6 +39,7 @@ public partial class MainForm : Form
     private readonly SubscriptionService _subscriptionService;
     private readonly FreeDailyQuotaService _freeQuota;
     private bool _isExiting;
+    private bool _createControlCalled;
     private SettingsForm? _settingsForm;
     private AccountForm? _accountForm;
     private UpdateForm? _updateForm;
@@ -668,8 +669,14 @@ public partial class MainForm : Form
         if (!IsHandleCreated)
         {
             CreateHandle();
-            // Mono's WinForms ticks no Timer until the main form has loaded, which its
-            // OnCreateControl marks; this form is never shown, so it is called here.
+        }
+
+        // Mono's WinForms ticks no Timer until the main form has loaded, which its
+        // OnCreateControl marks; this form is never shown, so it is called here, once. The handle
+        // may already exist by then, as when the first start's onboarding dialog was owned by it.
+        if (!_createControlCalled)
+        {
+            _createControlCalled = true;
             OnCreateControl();
         }
 
