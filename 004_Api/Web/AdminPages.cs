@@ -44,15 +44,16 @@ internal static class AdminPages
     }
 
     private static async Task<IResult> Users(
-        string? search, PlanType? plan, AdminUserStatus? status, bool? blocked, AdminUserSort? sort, int? page,
+        string? search, string? plan, string? status, bool? blocked, AdminUserSort? sort, int? page,
         HttpRequest request, SayPlusDbContext db, CancellationToken ct)
     {
-        var filter = new AdminUserListFilter(search, plan, status, blocked == true, sort ?? AdminUserSort.Newest);
+        var filter = new AdminUserListFilter(
+            search, Html.Chosen<PlanType>(plan), Html.Chosen<AdminUserStatus>(status), blocked == true, sort ?? AdminUserSort.Newest);
         var result = await AdminUserListQuery.GetAsync(db, filter, page ?? 1, cancellationToken: ct);
 
         var html = new StringBuilder(Nav)
-            .Append($"<form method=\"get\">Поиск <input name=\"search\" value=\"{Html.E(search)}\"> Тариф {Html.Select("plan", plan)}")
-            .Append($" Статус {Html.Select("status", status)} <label><input type=\"checkbox\" name=\"blocked\" value=\"true\"")
+            .Append($"<form method=\"get\">Поиск <input name=\"search\" value=\"{Html.E(search)}\"> Тариф {Html.Select("plan", filter.Plan)}")
+            .Append($" Статус {Html.Select("status", filter.Status)} <label><input type=\"checkbox\" name=\"blocked\" value=\"true\"")
             .Append(blocked == true ? " checked" : "").Append($"> заблокированные</label> Порядок {Html.Select("sort", sort, false)}")
             .Append(" <button>Показать</button></form>")
             .Append($"<p>Всего: {result.TotalCount}, страница {result.Page}</p>")
@@ -106,7 +107,7 @@ internal static class AdminPages
     }
 
     private static async Task<IResult> Payments(
-        DateTime? from, DateTime? to, PaymentStatus? status, PlanType? plan, string? search, AdminPaymentSort? sort, int? page,
+        DateTime? from, DateTime? to, string? status, string? plan, string? search, AdminPaymentSort? sort, int? page,
         HttpRequest request, SayPlusDbContext db, CancellationToken ct)
     {
         // Without parameters the list shows the query's default filter: the last 30 days, newest first.
@@ -115,8 +116,8 @@ internal static class AdminPages
         {
             From = from is { } start ? DateTime.SpecifyKind(start.Date, DateTimeKind.Utc) : defaults.From,
             ToExclusive = to is { } end ? DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Utc) : defaults.ToExclusive,
-            Status = status,
-            Plan = plan,
+            Status = Html.Chosen<PaymentStatus>(status),
+            Plan = Html.Chosen<PlanType>(plan),
             Search = search,
             Sort = sort ?? defaults.Sort,
         };
@@ -127,7 +128,7 @@ internal static class AdminPages
         var html = new StringBuilder(Nav)
             .Append($"<form method=\"get\">С <input type=\"date\" name=\"from\" value=\"{filter.From:yyyy-MM-dd}\">")
             .Append($" по <input type=\"date\" name=\"to\" value=\"{filter.ToExclusive.AddDays(-1):yyyy-MM-dd}\">")
-            .Append($" Статус {Html.Select("status", status)} Тариф {Html.Select("plan", plan)}")
+            .Append($" Статус {Html.Select("status", filter.Status)} Тариф {Html.Select("plan", filter.Plan)}")
             .Append($" Поиск <input name=\"search\" value=\"{Html.E(search)}\"> Порядок {Html.Select("sort", sort, false)}")
             .Append(" <button>Показать</button></form>")
             .Append($"<p>Всего: {result.TotalCount}; оплачено {result.PaidCount}, ожидают {result.PendingCount}, ")

@@ -99,4 +99,11 @@ internal static class Html
             html.Append($"<option{(Equals(value, current) ? " selected" : "")}>{value}</option>");
         return html.Append("</select>").ToString();
     }
+
+    /// <summary>
+    /// The value sent by a <see cref="Select{TEnum}"/> drop-down; its empty choice sends an empty
+    /// value, which is read as not set.
+    /// </summary>
+    public static TEnum? Chosen<TEnum>(string? value) where TEnum : struct, Enum =>
+        Enum.TryParse<TEnum>(value, out var chosen) ? chosen : null;
 }

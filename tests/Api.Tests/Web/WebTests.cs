@@ -157,12 +157,15 @@ public sealed class WebTests(WebHost host) : IClassFixture<WebHost>
         var users = await admin.GetStringAsync("/Admin/Users?search=" + email + "&status=ActivePaid&plan=Start");
         Assert.Contains($"/Admin/Users/{userId}\"", users);
         Assert.DoesNotContain($"/Admin/Users/{adminId}\"", users);
-        Assert.DoesNotContain($"/Admin/Users/{userId}\"", await admin.GetStringAsync("/Admin/Users?search=" + email + "&status=ExpiredTrial"));
+        // The filter forms send their drop-downs left empty as empty values, which filter nothing.
+        Assert.Contains($"/Admin/Users/{userId}\"", await admin.GetStringAsync("/Admin/Users?search=" + email + "&plan=&status=&sort=Newest"));
+        Assert.DoesNotContain($"/Admin/Users/{userId}\"", await admin.GetStringAsync("/Admin/Users?search=" + email + "&plan=&status=ExpiredTrial&sort=Newest"));
         var details = await admin.GetStringAsync($"/Admin/Users/{userId}");
         Assert.Contains(email, details);
         Assert.Contains(payment.ProviderPaymentId!, details);
         Assert.Contains(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments"));
-        Assert.DoesNotContain(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments?status=Failed"));
+        Assert.Contains(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments?status=&plan=&search=&sort=Newest"));
+        Assert.DoesNotContain(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments?status=Failed&plan=&search=&sort=Newest"));
     }
 
     [Fact]
