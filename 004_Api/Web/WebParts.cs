@@ -8,7 +8,7 @@ namespace Api.Web;
 
 /// <summary>
 /// The server's browser, payment and admin parts: the hand-off from the desktop, the account
-/// pages, CloudPayments' notifications and the admin pages.
+/// pages, the help page, CloudPayments' notifications and the admin pages.
 /// </summary>
 public static class WebParts
 {
@@ -30,6 +30,7 @@ public static class WebParts
     public static IEndpointRouteBuilder MapWebParts(this IEndpointRouteBuilder app)
     {
         AccountPages.Map(app);
+        HelpPage.Map(app);
         CloudPaymentsNotifications.Map(app);
         AdminPages.Map(app);
         return app;

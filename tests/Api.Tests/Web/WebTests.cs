@@ -204,6 +204,14 @@ public sealed class WebTests(WebHost host) : IClassFixture<WebHost>
         Assert.False(await Db(db => db.Subscriptions.AnyAsync(s => s.UserId == userId)));
     }
 
+    [Fact]
+    public async Task Help_OpenToAnyone()
+    {
+        var help = await host.CreateClient().GetAsync("/help");
+        Assert.Equal(HttpStatusCode.OK, help.StatusCode);
+        Assert.Contains("words.txt", await help.Content.ReadAsStringAsync());
+    }
+
     private async Task<T> Db<T>(Func<SayPlusDbContext, Task<T>> query)
     {
         var result = default(T)!;
