@@ -107,15 +107,15 @@ internal static class AdminPages
     }
 
     private static async Task<IResult> Payments(
-        DateTime? from, DateTime? to, string? status, string? plan, string? search, AdminPaymentSort? sort, int? page,
+        string? from, string? to, string? status, string? plan, string? search, AdminPaymentSort? sort, int? page,
         HttpRequest request, SayPlusDbContext db, CancellationToken ct)
     {
         // Without parameters the list shows the query's default filter: the last 30 days, newest first.
         var defaults = AdminPaymentListQuery.CreateDefaultFilter();
         var filter = defaults with
         {
-            From = from is { } start ? DateTime.SpecifyKind(start.Date, DateTimeKind.Utc) : defaults.From,
-            ToExclusive = to is { } end ? DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Utc) : defaults.ToExclusive,
+            From = DateTime.TryParse(from, CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) ? DateTime.SpecifyKind(start.Date, DateTimeKind.Utc) : defaults.From,
+            ToExclusive = DateTime.TryParse(to, CultureInfo.InvariantCulture, DateTimeStyles.None, out var end) ? DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Utc) : defaults.ToExclusive,
             Status = Html.Chosen<PaymentStatus>(status),
             Plan = Html.Chosen<PlanType>(plan),
             Search = search,

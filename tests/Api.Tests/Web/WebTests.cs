@@ -164,8 +164,15 @@ public sealed class WebTests(WebHost host) : IClassFixture<WebHost>
         Assert.Contains(email, details);
         Assert.Contains(payment.ProviderPaymentId!, details);
         Assert.Contains(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments"));
-        Assert.Contains(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments?status=&plan=&search=&sort=Newest"));
-        Assert.DoesNotContain(payment.ExternalId!, await admin.GetStringAsync("/Admin/Payments?status=Failed&plan=&search=&sort=Newest"));
+        // A cleared date field is sent empty too, and comes back filled with the default range's date.
+        var defaults = AdminPaymentListQuery.CreateDefaultFilter();
+        var cleared = await admin.GetStringAsync("/Admin/Payments?from=&to=&status=&plan=&search=&sort=Newest");
+        Assert.Contains(payment.ExternalId!, cleared);
+        Assert.Contains($"name=\"from\" value=\"{defaults.From:yyyy-MM-dd}\"", cleared);
+        Assert.Contains($"name=\"to\" value=\"{defaults.ToExclusive.AddDays(-1):yyyy-MM-dd}\"", cleared);
+        var toCleared = await admin.GetStringAsync($"/Admin/Payments?from={defaults.From:yyyy-MM-dd}&to=&status=Failed&plan=&search=&sort=Newest");
+        Assert.DoesNotContain(payment.ExternalId!, toCleared);
+        Assert.Contains($"name=\"to\" value=\"{defaults.ToExclusive.AddDays(-1):yyyy-MM-dd}\"", toCleared);
     }
 
     [Fact]
