@@ -88,7 +88,7 @@ internal static class AdminPages
         var hasPlan = Enum.TryParse<PlanType>(form["plan"], out var plan);
         AdminActionResult? result = action switch
         {
-            "expiry" => DateTime.TryParse(form["date"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            "expiry" => Date(form["date"]) is { } date
                 ? await AdminSubscriptionActions.SetExpiryAsync(db, id, date, cancellationToken: ct)
                 : AdminActionResult.Fail("Укажите дату."),
             "extend" => hasDays
@@ -106,6 +106,10 @@ internal static class AdminPages
         return result == null ? Results.NotFound() : await Details(db, id, result, ct);
     }
 
+    /// <summary>A date field's value; empty or unreadable is not given.</summary>
+    private static DateTime? Date(string? value) =>
+        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : null;
+
     private static async Task<IResult> Payments(
         string? from, string? to, string? status, string? plan, string? search, AdminPaymentSort? sort, int? page,
         HttpRequest request, SayPlusDbContext db, CancellationToken ct)
@@ -114,8 +118,8 @@ internal static class AdminPages
         var defaults = AdminPaymentListQuery.CreateDefaultFilter();
         var filter = defaults with
         {
-            From = DateTime.TryParse(from, CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) ? DateTime.SpecifyKind(start.Date, DateTimeKind.Utc) : defaults.From,
-            ToExclusive = DateTime.TryParse(to, CultureInfo.InvariantCulture, DateTimeStyles.None, out var end) ? DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Utc) : defaults.ToExclusive,
+            From = Date(from) is { } start ? DateTime.SpecifyKind(start.Date, DateTimeKind.Utc) : defaults.From,
+            ToExclusive = Date(to) is { } end ? DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Utc) : defaults.ToExclusive,
             Status = Html.Chosen<PaymentStatus>(status),
             Plan = Html.Chosen<PlanType>(plan),
             Search = search,
