@@ -18,7 +18,9 @@ public class PinCode {
     public DateTime ExpiresAt { get; set; }
     /// <summary>
     /// Counts failed entry tries, so it can be compared against a limit before the PIN is rejected.
+    /// A concurrency token, so a save made from a stale count fails instead of losing a try.
     /// </summary>
+    [ConcurrencyCheck]
     public int AttemptsCount { get; set; }
     public bool IsUsed { get; set; }
 }

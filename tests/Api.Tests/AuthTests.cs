@@ -39,6 +39,15 @@ public class AuthTests(ApiHost host) : IClassFixture<ApiHost>
         var lockedBody = await locked.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Аккаунт заблокирован. Попробуйте позже.", lockedBody.GetProperty("message").GetString());
         Assert.Equal(JsonValueKind.Null, lockedBody.GetProperty("token").ValueKind);
+
+        // Wrong PINs sent all at once are each counted, so no more than four are judged before the lock.
+        var racer = ApiHost.NewEmail();
+        (await client.PostAsJsonAsync("/api/auth/request-pin", new { email = racer })).EnsureSuccessStatusCode();
+        var racerWrong = host.ReadPin(racer) == "111111" ? "222222" : "111111";
+        var answers = await Task.WhenAll(Enumerable.Range(0, 12).Select(async _ =>
+            (await (await host.CreateClient().PostAsJsonAsync("/api/auth/verify-pin", new { email = racer, pinCode = racerWrong }))
+                .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString()));
+        Assert.InRange(answers.Count(message => message == "Неверный пин-код"), 0, 4);
     }
 
     [Theory]

@@ -31,8 +31,18 @@ public class TextPipelineTests
     [InlineData("дом пять дробь два", "дом пять/два")]
     [InlineData("слово дефис пишется так", "слово дефис пишется так")]
     [InlineData("десятичная дробь два", "десятичная дробь два")]
+    [InlineData("файл отчет дефис дефис финал", "файл отчет-дефис финал")]
     public void SpokenSymbolNormalizer_ReplacesOnlySymbolUses(string input, string expected)
         => Assert.Equal(expected, SpokenSymbolNormalizer.Apply(input).Text);
+
+    [Fact]
+    public void SpokenNumberNormalizer_KeepsUnitAfterTeenInItsOwnGroup()
+        => Assert.Equal("8 911 2 30", SpokenNumberNormalizer.Apply("восемь девятьсот одиннадцать два тридцать").Text);
+
+    [Fact]
+    public void PromptBuilder_LeanCleanThenTranslate_KeepsTerms()
+        => Assert.Contains("Kubernetes", TransformPromptBuilder.BuildPrompt(
+            "кубер", CleanupModeId.Light, TranslationTargetId.English, ["Kubernetes"], PromptVariantId.Lean).System);
 
     [Theory]
     [InlineData("ну, короче, отправь письмо завтра", "Отправь письмо завтра")]

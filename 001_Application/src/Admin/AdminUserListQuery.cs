@@ -178,7 +178,7 @@ public static class AdminUserListQuery
                 plan?.TokenLimit,
                 audioSums.GetValueOrDefault(row.Id),
                 plan?.AudioSecondsLimit,
-                IsBlocked: row.LockoutEnd is { } blockedUntil && blockedUntil > DateTimeOffset.UtcNow,
+                IsBlocked: row.LockoutEnd is { } blockedUntil && blockedUntil > new DateTimeOffset(now, TimeSpan.Zero),
                 row.CreatedAt,
                 lastActivity.TryGetValue(row.Id, out var last) ? last : null);
         }).ToList();

@@ -5,6 +5,7 @@ using Domain;
 using Microsoft.AspNetCore.Identity;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Application.Auth;
 
@@ -22,6 +23,7 @@ public class ValidatePinCodeHandler : IRequestHandler<ValidatePinCodeRequest, Va
     private readonly UserManager<AppUser> m_UserManager;
     private readonly IPasswordHasher<AppUser> m_PasswordHasher;
     private readonly IJwtService m_JwtService;
+    private readonly ILogger<ValidatePinCodeHandler> m_Logger;
     /// <summary>
     /// A fifth wrong PIN locks the account for LockoutMinutes, so 5 wrong tries block sign-in for
     /// 15 minutes.
@@ -37,18 +39,21 @@ public class ValidatePinCodeHandler : IRequestHandler<ValidatePinCodeRequest, Va
     /// <param name="userManager">Менеджер пользователей</param>
     /// <param name="passwordHasher">Хешер паролей</param>
     /// <param name="jwtService">Сервис генерации JWT токенов</param>
+    /// <param name="logger">Журнал ошибок валидации</param>
     public ValidatePinCodeHandler(
         SayPlusDbContext context,
         IValidator<ValidatePinCodeRequest> validator,
         UserManager<AppUser> userManager,
         IPasswordHasher<AppUser> passwordHasher,
-        IJwtService jwtService)
+        IJwtService jwtService,
+        ILogger<ValidatePinCodeHandler> logger)
     {
         m_Context = context;
         m_Validator = validator;
         m_UserManager = userManager;
         m_PasswordHasher = passwordHasher;
         m_JwtService = jwtService;
+        m_Logger = logger;
     }
 
     /// <summary>
@@ -211,8 +216,9 @@ public class ValidatePinCodeHandler : IRequestHandler<ValidatePinCodeRequest, Va
                 UserId = user.Id
             };
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            m_Logger.LogError(ex, "Failed to validate PIN for {Email}", request.Email);
             // Не раскрываем детали ошибки пользователю
             return new ValidatePinCodeResponse
             {

@@ -18,7 +18,7 @@ public static class PhoneNumberFormatter
     /// A run starts and ends with a digit and may contain spaces, no-break spaces, brackets, dots
     /// and hyphens, so "(916) 123 45 67" is one run.
     /// </summary>
-    private static readonly Regex RunRegex = new(@"[0-9][0-9\s().\-\u00A0]*[0-9]", RegexOptions.Compiled);
+    private static readonly Regex RunRegex = new(@"[0-9][0-9 ().\-\u00A0]*[0-9]", RegexOptions.Compiled);
 
     private static readonly string[] BannedAnchors =
     [

@@ -212,7 +212,7 @@ public static class SpokenNumberNormalizer
         {
             var token = NormalizeYo(matches[i].Value).ToLowerInvariant();
 
-            if (!Components.ContainsKey(token))
+            if (!Components.ContainsKey(token) && !Multipliers.Contains(token))
             {
                 Flush();
                 continue;
@@ -310,14 +310,16 @@ public static class SpokenNumberNormalizer
                 return null;
             }
 
-            // Words are assumed to be keys in Components, which CollectRuns guarantees. Any other
-            // word would make the indexer throw.
+            // Past the multiplier check, words are keys in Components, which CollectRuns guarantees.
+            // Any other word would make the indexer throw.
             var component  = Components[word];
 
-            // A new group starts when the rank does not drop, or when adding would go past 999. So
-            // "сто двадцать три" gives 123, while "восемь девятьсот пятьсот" gives 8, 900 and 500,
-            // and "ноль ноль" gives 0 and 0.
-            if (currentRank != int.MaxValue && (component.Rank >= currentRank || current + component.Value > 999))
+            // A new group starts when the rank does not drop, when adding would go past 999, or when
+            // a unit follows 10-19. So "сто двадцать три" gives 123, while "восемь девятьсот
+            // пятьсот" gives 8, 900 and 500, "одиннадцать два" gives 11 and 2, and "ноль ноль"
+            // gives 0 and 0.
+            if (currentRank != int.MaxValue && (component.Rank >= currentRank || current + component.Value > 999
+                                                || (component.Rank == 1 && current % 100 is >= 10 and < 20)))
             {
                 groups.Add(current);
                 current = 0;

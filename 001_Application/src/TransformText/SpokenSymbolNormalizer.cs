@@ -90,9 +90,11 @@ public static class SpokenSymbolNormalizer
             var tokenEnd = token.Index + token.Length;
 
             // Only plain separators may sit between the tokens; any other character, such as a
-            // quote or a period, leaves the word as it is.
+            // quote or a period, leaves the word as it is, and so does a left neighbour that an
+            // earlier replacement already took.
             if (!IsSeparatorGap(text, beforeEnd, token.Index)
                 || !IsSeparatorGap(text, tokenEnd, after.Index)
+                || beforeEnd < copied
                 || IsEscaped(text, token.Index)
                 || IsProseAboutSigns(matches[index].Value, before.Value, after.Value)
                 || FractionModifiers.Contains(before.Value.ToLowerInvariant()))

@@ -72,7 +72,7 @@ public static class TransformPromptBuilder
         """;
 
     /// <summary>
-    /// Prepended only for the Lean variant so the model treats the dictation as text to tidy, not
+    /// Prepended only for Lean cleanup so the model treats the dictation as text to tidy, not
     /// as a request to answer.
     /// </summary>
     private const string LeanUserLead =
@@ -303,7 +303,7 @@ public static class TransformPromptBuilder
         var use_context = use_doubts && context is not null;
 
         // Only the Lean cleanup and raw translation prompts take terms here; Full cleanup and
-        // clean-then-translate get them from the splice below or not at all.
+        // clean-then-translate get them from the splice below.
         var system = is_translation
             ? (is_cleanup ? TranslationSystem : BuildTranslationRawSystem(terms))
             : is_cleanup
@@ -312,9 +312,9 @@ public static class TransformPromptBuilder
                     : CleanupSystem
                 : "Верни исходный текст без изменений.\n\nВерни только итоговый текст. Без пояснений, без кавычек, без префиксов.";
 
-        // Full cleanup, with or without translation, gets the terms block before its formatting
-        // rules; Lean and raw translation already hold it.
-        if (variant == PromptVariantId.Lean == false
+        // Full cleanup and clean-then-translate, in either variant, get the terms block before
+        // their formatting rules; Lean cleanup and raw translation already hold it.
+        if ((variant == PromptVariantId.Lean == false || is_translation)
             && is_cleanup && terms is { Count: > 0 }
             && system.Contains(Phase2Marker, StringComparison.Ordinal))
         {
@@ -339,7 +339,7 @@ public static class TransformPromptBuilder
             : CleanupTemperature;
         // The dictation is wrapped in source tags so the prompts can tell the model to process
         // only source and ignore context.
-        var user = variant == PromptVariantId.Lean
+        var user = variant == PromptVariantId.Lean && is_cleanup
             ? LeanUserLead + "<source>\n" + text + "\n</source>"
             : "<source>\n" + text + "\n</source>";
         if (use_context)
