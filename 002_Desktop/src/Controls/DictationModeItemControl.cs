@@ -136,7 +136,9 @@ public sealed class DictationModeItemControl : UserControl
         bool highlighted = _active || _hover;
         _badge.AccentColor = highlighted ? Accent : IdleAccent;
         _label.ForeColor = highlighted ? ActiveLabel : IdleLabel;
+        var oldFont = _label.Font;
         _label.Font = new Font("Segoe UI", 8f, _active || _hover ? FontStyle.Bold : FontStyle.Regular);
+        oldFont.Dispose();
         // The badge's AccentColor is a plain property that doesn't repaint, so the badge must be
         // invalidated here.
         _badge.Invalidate();

@@ -125,8 +125,8 @@ public sealed class DictionaryForm : Form
     {
         if (e.KeyCode == Keys.Escape)
         {
-            // SuppressKeyPress prevents the default beep that Escape and Enter cause in a
-            // single-line text box.
+            // SuppressKeyPress prevents the default beep that Escape causes and the line break that
+            // Enter would type.
             e.SuppressKeyPress = true;
             CancelEdit();
             return;
@@ -245,6 +245,10 @@ public sealed class DictionaryForm : Form
         _wordField.Margin = new Padding(0, 0, 8, 0);
         _wordField.TabIndex = 0;
         _wordTextBox.Name = "wordTextBox";
+        // A single-line box keeps only the first line of a pasted list, so the box takes several
+        // lines and Enter (suppressed in KeyDown) still adds them all.
+        _wordTextBox.Multiline = true;
+        _wordTextBox.WordWrap = false;
         _wordTextBox.TabIndex = 0;
         _addButton.Dock = DockStyle.Fill;
         _addButton.FlatStyle = FlatStyle.System;

@@ -249,6 +249,8 @@ public sealed class DoubtReviewForm : Form
             // controls are going away anyway.
             EndCustomWord(false);
             _toolTip.Dispose();
+            _baseFont.Dispose();
+            _doubtFont.Dispose();
         };
     }
 
@@ -426,7 +428,7 @@ public sealed class DoubtReviewForm : Form
                 new Size(shortTextWidth, int.MaxValue), TextFormatFlags.NoPadding | TextFormatFlags.WordBreak).Width;
             // Под самый короткий вариант фраз карточка сужается до MinCardWidth,
             // чтобы вопрос не плавал шире замены на пустом месте.
-            width = Math.Clamp(textWidth + 8 + HeaderHeight, MinCardWidth, CardWidth);
+            width = Math.Clamp(textWidth + 8 + CardPadding * 2 + TextLeftIndent + TextRightIndent, MinCardWidth, CardWidth);
         }
         else
         {
@@ -881,6 +883,7 @@ public sealed class DoubtReviewForm : Form
 
         _options.Controls.Remove(_customInputHost!);
         _customInputHost?.Dispose();
+        _customInput.Font.Dispose();
         _customInputHost = null;
         _customInput = null;
         if (rebuild)

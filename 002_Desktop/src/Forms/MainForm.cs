@@ -942,6 +942,13 @@ public partial class MainForm : Form
                 return;
             }
 
+            // A release during the gate checks has already finished this attempt, so nothing is
+            // recorded for it; a recording started now would outlive the released key.
+            if (!_diagnostics.HasOpenAttempt)
+            {
+                return;
+            }
+
             RunOnUiThread(() => StartDictationRecording());
         }
         finally
@@ -1134,9 +1141,13 @@ public partial class MainForm : Form
         finally
         {
             // This runs on every path, including empty text and errors, so the listening form is
-            // always hidden and the diagnostic attempt is always closed.
-            RunOnUiThread(HideListeningForm);
-            _diagnostics.EndAttempt();
+            // hidden and the diagnostic attempt closed, unless a "say again" from the doubt review
+            // has already started the next recording, which keeps both.
+            if (!_recordingService.IsRecording)
+            {
+                RunOnUiThread(HideListeningForm);
+                _diagnostics.EndAttempt();
+            }
         }
         }
         finally
