@@ -1,5 +1,4 @@
 using Data;
-using Domain;
 using Microsoft.EntityFrameworkCore;
 
 namespace Application.Accounts;

@@ -1,4 +1,3 @@
-using Domain;
 using Microsoft.EntityFrameworkCore;
 using Data;
 

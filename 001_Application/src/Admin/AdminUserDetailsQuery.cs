@@ -3,7 +3,6 @@ using Application.Billing;
 using Data;
 using Domain;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 
 namespace Application.Admin;
 

@@ -8,7 +8,7 @@ namespace Application.Admin;
 /// The "Users" index. Users are the base of the result: every filter below is a predicate over
 /// the users set, and subscriptions are LEFT-joined so users without a subscription still appear
 /// in the list. The status filter and the status shown on a row follow the same rules
-/// (trial = plan 0, active = not canceled and not yet expired).
+/// (trial = the Trial plan, active = not canceled and not yet expired).
 ///
 /// Everything is composed through LINQ, so EF Core sends the text filter as a bound parameter —
 /// <c>Contains</c> on a <c>ToLower()</c>'d member becomes a parameterized <c>LIKE</c>.
@@ -211,7 +211,7 @@ public static class AdminUserListQuery
             // The plan filter matches any of the user's subscriptions, not only the one shown on
             // the row.
             users = users.Where(user => db.Subscriptions
-                .Any(subscription => subscription.UserId == user.Id && (int)subscription.PlanId == (int)plan));
+                .Any(subscription => subscription.UserId == user.Id && subscription.PlanId == plan));
         }
 
         if (filter.OnlyBlocked)
@@ -222,9 +222,8 @@ public static class AdminUserListQuery
             users = users.Where(user => user.LockoutEnd != null && user.LockoutEnd > nowMoment);
         }
 
-        // Plan 0 is the trial plan here, and each branch repeats the active rule used by
-        // ResolveStatus. Any change to one side must be mirrored on the other. An unset status
-        // applies no predicate.
+        // Each branch repeats the active rule used by ResolveStatus. Any change to one side must be
+        // mirrored on the other. An unset status applies no predicate.
         return filter.Status switch
         {
             AdminUserStatus.NoSubscription => users.Where(
@@ -234,23 +233,23 @@ public static class AdminUserListQuery
                     subscription.UserId == user.Id
                     && subscription.CanceledAt == null
                     && subscription.ExpiresAt > now
-                    && (int)subscription.PlanId != 0)),
+                    && subscription.PlanId != PlanType.Trial)),
             AdminUserStatus.ActiveTrial => users.Where(user => db.Subscriptions
                 .Any(subscription =>
                     subscription.UserId == user.Id
                     && subscription.CanceledAt == null
                     && subscription.ExpiresAt > now
-                    && (int)subscription.PlanId == 0)),
+                    && subscription.PlanId == PlanType.Trial)),
             AdminUserStatus.ExpiredTrial => users.Where(user => db.Subscriptions
                 .Any(subscription =>
                     subscription.UserId == user.Id
                     && (subscription.CanceledAt != null || subscription.ExpiresAt <= now)
-                    && (int)subscription.PlanId == 0)),
+                    && subscription.PlanId == PlanType.Trial)),
             AdminUserStatus.ExpiredPaid => users.Where(user => db.Subscriptions
                 .Any(subscription =>
                     subscription.UserId == user.Id
                     && (subscription.CanceledAt != null || subscription.ExpiresAt <= now)
-                    && (int)subscription.PlanId != 0)),
+                    && subscription.PlanId != PlanType.Trial)),
             _ => users,
         };
     }

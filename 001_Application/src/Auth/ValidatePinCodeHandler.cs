@@ -1,7 +1,6 @@
 using Application.Abstractions;
 using FluentValidation;
 using Data;
-using Domain;
 using Microsoft.AspNetCore.Identity;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

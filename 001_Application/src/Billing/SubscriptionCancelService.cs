@@ -1,7 +1,6 @@
 using Application.Accounts;
 using Data;
 using Domain;
-using Microsoft.EntityFrameworkCore;
 
 namespace Application.Billing;
 

@@ -1,4 +1,3 @@
-using Application.TransformText;
 using MediatR;
 
 namespace Application.TranscribeAudio;

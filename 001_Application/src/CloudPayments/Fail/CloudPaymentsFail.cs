@@ -1,7 +1,3 @@
-using Domain;
-using MediatR;
-using Microsoft.EntityFrameworkCore;
-
 namespace Application.CloudPayments.Fail;
 
 public record CloudPaymentsFailInput(

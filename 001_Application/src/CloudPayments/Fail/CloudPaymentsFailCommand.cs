@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-using FluentValidation;
 using MediatR;
 
 namespace Application.CloudPayments.Fail;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using FluentValidation;
 using MediatR;
 
 namespace Application.CloudPayments.Pay;
