@@ -6,12 +6,14 @@ using Application.Billing;
 
 namespace Application.CloudPayments.Check;
 
+/// <summary>
 /// Webhook Check + для валидации InvoiceId.
+/// </summary>
 public record CloudPaymentsCheckCommand(CloudPaymentsCheckInput Input) : IRequest<CloudPaymentsCheckResult>;
 
 /// <summary>
-/// Checks a provider notification against the pending payment created at checkout. It returns 0
-/// when all checks pass, and otherwise the code of the first check that fails, in this order.
+/// Checks a provider notification against the pending payment created at checkout. It returns
+/// Accepted when all checks pass, and otherwise the code of the first check that fails, in this order.
 /// </summary>
 public class CloudPaymentsCheckHandler(SayPlusDbContext db)
     : IRequestHandler<CloudPaymentsCheckCommand, CloudPaymentsCheckResult>
@@ -19,34 +21,34 @@ public class CloudPaymentsCheckHandler(SayPlusDbContext db)
     public async Task<CloudPaymentsCheckResult> Handle(CloudPaymentsCheckCommand command, CancellationToken cancellationToken)
     {
         var input = command.Input;
-        // An empty or whitespace invoice returns 13 before any database lookup.
+        // An empty or whitespace invoice is rejected before any database lookup.
         if (string.IsNullOrWhiteSpace(input.InvoiceId))
-            return new CloudPaymentsCheckResult(13);
+            return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.Rejected);
 
         // Only a Pending payment for this provider matches, so an invoice that was already settled
-        // or belongs to another provider returns 10.
+        // or belongs to another provider is not found.
         var payment = await db.Payments
             .FirstOrDefaultAsync(
                 p => p.ExternalId == input.InvoiceId && p.Status == PaymentStatus.Pending && p.Provider == PaymentProvider.CloudPayments,
                 cancellationToken);
 
         if (payment is null)
-            return new CloudPaymentsCheckResult(10);
+            return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.OrderNotFound);
 
         // Amounts are compared in minor units, so 199.9 and 199.90 both become 19990 and match.
         if (!input.Amount.HasValue || BillingPeriodCalculator.AmountToMinor(input.Amount.Value) != payment.AmountMinor)
-            return new CloudPaymentsCheckResult(12);
+            return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.AmountMismatch);
 
         // A missing currency is taken as the stored one and passes.
         var currency = input.Currency ?? payment.Currency;
         if (!string.Equals(currency, payment.Currency, StringComparison.OrdinalIgnoreCase))
-            return new CloudPaymentsCheckResult(12);
+            return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.AmountMismatch);
 
         // The account check runs only when AccountId parses as a Guid. A missing or unparsable
         // value skips it.
         if (input.AccountId is not null && Guid.TryParse(input.AccountId, out var accountId) && accountId != payment.UserId)
-            return new CloudPaymentsCheckResult(11);
+            return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.AccountMismatch);
 
-        return new CloudPaymentsCheckResult(0);
+        return new CloudPaymentsCheckResult(CloudPaymentsCheckCodes.Accepted);
     }
 }

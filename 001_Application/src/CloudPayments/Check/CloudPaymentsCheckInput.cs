@@ -1,6 +1,8 @@
 namespace Application.CloudPayments.Check;
 
+/// <summary>
 /// Поля из form-urlencoded webhook CloudPayments (Check).
+/// </summary>
 public record CloudPaymentsCheckInput(
     long? TransactionId,
     decimal? Amount,

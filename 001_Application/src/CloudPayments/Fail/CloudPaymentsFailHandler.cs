@@ -1,3 +1,4 @@
+using Application.Billing;
 using Data;
 using Domain;
 using MediatR;
@@ -101,7 +102,7 @@ public class CloudPaymentsFailHandler : IRequestHandler<CloudPaymentsFailCommand
     {
         // A missing amount always rejects; the comparison is in minor units, matching the stored
         // AmountMinor.
-        if (input.Amount == null || pending.AmountMinor != Application.Billing.BillingPeriodCalculator.AmountToMinor(input.Amount.Value))
+        if (input.Amount == null || pending.AmountMinor != BillingPeriodCalculator.AmountToMinor(input.Amount.Value))
         {
             _logger.LogWarning("Fail no-op: amount mismatch for InvoiceId {InvoiceId}", input.InvoiceId);
             return false;
@@ -131,6 +132,6 @@ public class CloudPaymentsFailHandler : IRequestHandler<CloudPaymentsFailCommand
 
     private static CloudPaymentsFailResult Registered()
     {
-        return new CloudPaymentsFailResult(0);
+        return new CloudPaymentsFailResult(CloudPaymentsFailCodes.Registered);
     }
 }

@@ -143,6 +143,6 @@ public class CloudPaymentsPayHandler : IRequestHandler<CloudPaymentsPayCommand, 
 
     private static CloudPaymentsPayResult Registered()
     {
-        return new CloudPaymentsPayResult(0);
+        return new CloudPaymentsPayResult(CloudPaymentsPayCodes.Registered);
     }
 }

@@ -1,5 +1,6 @@
 using Application.Accounts;
 using Data;
+using Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using MediatR;
@@ -49,7 +50,7 @@ public class CloudPaymentsRecurrentHandler : IRequestHandler<CloudPaymentsRecurr
             // discarded, so this notice is a no-op.
             subscription = await UserSubscriptionQuery.GetAsync(_db, linkUserId, cancellationToken);
             if (subscription != null
-                && subscription.Provider == Domain.PaymentProvider.CloudPayments)
+                && subscription.Provider == PaymentProvider.CloudPayments)
             {
                 if (subscription.ProviderSubscriptionId != input.ProviderSubscriptionId)
                 {
@@ -110,7 +111,7 @@ public class CloudPaymentsRecurrentHandler : IRequestHandler<CloudPaymentsRecurr
     }
 
     /// <returns>True when the row needed a write.</returns>
-    private static bool ApplyStatusChange(Domain.Subscription subscription, string? status)
+    private static bool ApplyStatusChange(Subscription subscription, string? status)
     {
         if (CloudPaymentsRecurrentStatus.IsCancelled(status))
         {
@@ -145,5 +146,5 @@ public class CloudPaymentsRecurrentHandler : IRequestHandler<CloudPaymentsRecurr
     /// <summary>
     /// Code 0 on every path, so CP always sees the notice as accepted.
     /// </summary>
-    private static CloudPaymentsRecurrentResult Registered() => new(0);
+    private static CloudPaymentsRecurrentResult Registered() => new(CloudPaymentsRecurrentCodes.Registered);
 }
