@@ -40,7 +40,7 @@ public static class AdminDashboardQuery
             .CountAsync(u => !db.Subscriptions.Any(s => s.UserId == u.Id), cancellationToken);
         // Only users created inside the period who have at least one succeeded payment are counted
         // here, at any time.
-        var usersWithPaymentRows = await db.Users
+        var newUsersWithPayment = await db.Users
             .CountAsync(
                 u => u.CreatedAt >= periodStart
                      && db.Payments.Any(p => p.UserId == u.Id && p.Status == PaymentStatus.Paid),
@@ -133,9 +133,9 @@ public static class AdminDashboardQuery
             .Select(date => new AdminAudioDailyPoint(date, dailyAudioSeconds.GetValueOrDefault(date)))
             .ToList();
 
-        var usersWithFreeOnly = activeSubscriptions.Count(s => s.PlanId == PlanType.Trial);
-        var usersWithExpiredPaid = subscriptions.Count(s => s.PlanId == PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
-        var usersWithExpiredSubscription = subscriptions.Count(s => s.PlanId != PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
+        var activeTrialSubscriptions = activeSubscriptions.Count(s => s.PlanId == PlanType.Trial);
+        var expiredTrialSubscriptions = subscriptions.Count(s => s.PlanId == PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
+        var expiredPaidSubscriptions = subscriptions.Count(s => s.PlanId != PlanType.Trial && !UserSubscriptionQuery.IsActive(s, now));
         var activePaidNoRecurring = paidActiveSubscriptions.Count(s => !s.AutoRenewEnabled);
 
         return new AdminDashboardSummary(
@@ -145,11 +145,11 @@ public static class AdminDashboardQuery
             newUsers7d,
             newUsersInPeriod,
             usersWithoutSubscriptionRows,
-            usersWithPaymentRows,
+            newUsersWithPayment,
             paidActiveSubscriptions.Count,
-            usersWithFreeOnly,
-            usersWithExpiredPaid,
-            usersWithExpiredSubscription,
+            activeTrialSubscriptions,
+            expiredTrialSubscriptions,
+            expiredPaidSubscriptions,
             activePaidNoRecurring,
             activeByPlan,
             paymentTotalsByCurrency,

@@ -1,9 +1,9 @@
 namespace Application.Admin;
 
 /// <summary>
-/// Snapshot of admin dashboard figures. Money totals are lists rather than one number, presumably
-/// one entry per currency, so amounts in different currencies are never summed together; daily
-/// series cover DailyWindowDays, which can differ from PeriodDays.
+/// Snapshot of admin dashboard figures. Money totals are lists rather than one number, one entry
+/// per currency, so amounts in different currencies are never summed together; daily series cover
+/// DailyWindowDays, which can differ from PeriodDays.
 /// </summary>
 public sealed record AdminDashboardSummary(
     int PeriodDays,

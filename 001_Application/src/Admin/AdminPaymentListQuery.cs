@@ -73,7 +73,7 @@ public static class AdminPaymentListQuery
 
         // Counts and totals are computed over the whole filtered set, not only the current page.
         var total = await rows.CountAsync(cancellationToken);
-        var totalsByStatus = await rows
+        var countsByStatus = await rows
             .GroupBy(row => row.Status)
             .Select(group => new { Status = group.Key, Count = group.Count() })
             .ToDictionaryAsync(item => item.Status, item => item.Count, cancellationToken);
@@ -88,7 +88,7 @@ public static class AdminPaymentListQuery
             })
             .ToListAsync(cancellationToken);
         // Sorting with the ordinal comparer gives the same currency order regardless of culture.
-        var parsedTotals = totals
+        var paidTotals = totals
             .OrderBy(item => item.Currency, StringComparer.Ordinal)
             .Select(item => new AdminMoneyTotal(item.Currency, BillingPeriodCalculator.MinorToAmount(item.AmountMinor), item.Count))
             .ToList();
@@ -133,10 +133,10 @@ public static class AdminPaymentListQuery
             requestedPage,
             normalizedPageSize,
             filter,
-            parsedTotals,
-            totalsByStatus.GetValueOrDefault(PaymentStatus.Paid),
-            totalsByStatus.GetValueOrDefault(PaymentStatus.Pending),
-            totalsByStatus.GetValueOrDefault(PaymentStatus.Failed),
-            totalsByStatus.GetValueOrDefault(PaymentStatus.Canceled));
+            paidTotals,
+            countsByStatus.GetValueOrDefault(PaymentStatus.Paid),
+            countsByStatus.GetValueOrDefault(PaymentStatus.Pending),
+            countsByStatus.GetValueOrDefault(PaymentStatus.Failed),
+            countsByStatus.GetValueOrDefault(PaymentStatus.Canceled));
     }
 }

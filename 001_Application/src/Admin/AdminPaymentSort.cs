@@ -1,7 +1,7 @@
 namespace Application.Admin;
 
 /// <summary>
-/// Sort order for the admin payment list, by creation time.
+/// Sort order for the admin payment list, by payment time (PaidAt, else CreatedAt).
 /// </summary>
 public enum AdminPaymentSort
 {
