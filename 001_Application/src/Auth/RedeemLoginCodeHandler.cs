@@ -1,3 +1,4 @@
+using Data;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
@@ -8,12 +9,9 @@ namespace Application.Auth;
 /// </summary>
 public sealed class RedeemLoginCodeHandler : IRequestHandler<RedeemLoginCodeRequest, RedeemLoginCodeResponse>
 {
-    /// <summary>
-    /// Codes are looked up by hash only, so the raw code never has to be stored or compared.
-    /// </summary>
-    private readonly Data.SayPlusDbContext m_Context;
+    private readonly SayPlusDbContext m_Context;
 
-    public RedeemLoginCodeHandler(Data.SayPlusDbContext context)
+    public RedeemLoginCodeHandler(SayPlusDbContext context)
     {
         m_Context = context;
     }
@@ -31,6 +29,7 @@ public sealed class RedeemLoginCodeHandler : IRequestHandler<RedeemLoginCodeRequ
             return Fail("Код не указан");
         }
 
+        // Codes are looked up by hash only, so the raw code never has to be stored or compared.
         var hash = LoginCodeHash.Compute(code);
         var now = DateTime.UtcNow;
 
@@ -63,7 +62,7 @@ public sealed class RedeemLoginCodeHandler : IRequestHandler<RedeemLoginCodeRequ
 
         // A null, empty or whitespace ReturnPath falls back to the subscribe page.
         var returnPath = string.IsNullOrWhiteSpace(loginCode.ReturnPath)
-            ? "/Account/Subscribe"
+            ? LoginCodeReturnPath.DefaultSubscribePath
             : loginCode.ReturnPath!;
 
         return new RedeemLoginCodeResponse

@@ -13,10 +13,6 @@ namespace Application.Auth;
 /// </summary>
 public class ValidatePinCodeHandler : IRequestHandler<ValidatePinCodeRequest, ValidatePinCodeResponse>
 {
-    /// <summary>
-    /// MaxAttempts counts failures per PIN row, while the Identity lockout counter counts failures
-    /// per user.
-    /// </summary>
     private readonly SayPlusDbContext m_Context;
     private readonly IValidator<ValidatePinCodeRequest> m_Validator;
     private readonly UserManager<AppUser> m_UserManager;
@@ -24,8 +20,9 @@ public class ValidatePinCodeHandler : IRequestHandler<ValidatePinCodeRequest, Va
     private readonly IJwtService m_JwtService;
     private readonly ILogger<ValidatePinCodeHandler> m_Logger;
     /// <summary>
-    /// A fifth wrong PIN locks the account for LockoutMinutes, so 5 wrong tries block sign-in for
-    /// 15 minutes.
+    /// MaxAttempts counts failures per PIN row, while the Identity lockout counter counts failures
+    /// per user. A fifth wrong PIN locks the account for LockoutMinutes, so 5 wrong tries block
+    /// sign-in for 15 minutes.
     /// </summary>
     private const int MaxAttempts = 5;
     private const int LockoutMinutes = 15;
