@@ -42,8 +42,8 @@ public static class DictationContextSanitizer
         // first; the newest phrase is always kept even when it alone passes the cap.
         for (var i = phrases.Count - 1; i >= 0; i--)
         {
-            // For example, with phrases of 240, 240, 240, 240 and 240 characters, all five fit at
-            // 1200? No: after four (960) the fifth would make 1200, so only four are kept.
+            // For example, of five phrases of 240 characters only four are kept: after four (960)
+            // the fifth would make 1200.
             if (historyLength + phrases[i].Length > MaxHistoryLength && boundedPhrases.Count > 0)
                 break;
 

@@ -96,17 +96,16 @@ public static class LeadingFillerCutter
             ? text[pieces[contentStart].Start..].Trim()
             : string.Empty;
 
-        // Despite its name, this counts filler words, not sounds.
-        var uncutSound = 0;
+        var cutFillerWords = 0;
         for (var i = 0; i < pieces.Count; i++)
         {
             if (markedFiller[i] && !markedSound[i])
-                uncutSound++;
+                cutFillerWords++;
         }
 
         // When fewer than two words would remain, the filler words are restored, but the sounds
         // are still cut.
-        if (uncutSound > 0 && CountWords(remainder) < MinWordsAfterCut)
+        if (cutFillerWords > 0 && CountWords(remainder) < MinWordsAfterCut)
         {
             for (var i = 0; i < pieces.Count; i++)
             {

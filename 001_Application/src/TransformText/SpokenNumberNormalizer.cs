@@ -273,9 +273,8 @@ public static class SpokenNumberNormalizer
     {
         var gapStart = previous.Index + previous.Length;
         var gap = current.Index - gapStart;
-        // The literal 4 matches MaxSeparatorLength. A gap of zero means the two tokens touch,
-        // which does not count as a separator.
-        if (gap <= 0 || gap > 4)
+        // A gap of zero means the two tokens touch, which does not count as a separator.
+        if (gap <= 0 || gap > MaxSeparatorLength)
         {
             return false;
         }
@@ -312,7 +311,7 @@ public static class SpokenNumberNormalizer
 
             // Past the multiplier check, words are keys in Components, which CollectRuns guarantees.
             // Any other word would make the indexer throw.
-            var component  = Components[word];
+            var component = Components[word];
 
             // A new group starts when the rank does not drop, when adding would go past 999, or when
             // a unit follows 10-19. So "сто двадцать три" gives 123, while "восемь девятьсот
@@ -326,7 +325,7 @@ public static class SpokenNumberNormalizer
                 currentRank = int.MaxValue;
             }
 
-            current  += component.Value;
+            current += component.Value;
             currentRank = component.Rank;
             if (component.Rank != 1)
             {
@@ -351,7 +350,7 @@ public static class SpokenNumberNormalizer
     /// <summary>
     /// The checks run in order, and any one of them that passes is enough. Everything else needs an
     /// anchor, at least two groups and at least five digits. For example, "номер двадцать пять
-    /// сорок" converts, giving 25 and 40, four digits short of five.
+    /// сорок" stays as words: 25 and 40 are four digits, one short of five.
     /// </summary>
     private static bool ShouldConvert(string text, Run run, NumeralParse parse)
     {

@@ -12,9 +12,6 @@ public static class TermSound
     /// <summary>Допустимое расстояние для совпадения на воротах.</summary>
     public const int GuardDistance = 2;
 
-    /// <summary>Длина скелета, до которой слово считается коротким.</summary>
-    private const int ShortSkeletonLength = 2;
-
     /// <summary>
     /// Строит скелет: согласные по звучанию без гласных и подряд идущих повторов; «дж» даёт один звук.
     /// </summary>

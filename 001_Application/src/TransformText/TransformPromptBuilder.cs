@@ -272,14 +272,14 @@ public static class TransformPromptBuilder
     /// </summary>
     private static string BuildLeanSystem(IReadOnlyList<string>? terms)
     {
-        var terms_block = terms is { Count: > 0 } ? BuildTermsBlock(terms) : string.Empty;
-        return terms_block + LeanSystemHead + LeanExamples;
+        var termsBlock = terms is { Count: > 0 } ? BuildTermsBlock(terms) : string.Empty;
+        return termsBlock + LeanSystemHead + LeanExamples;
     }
 
     private static string BuildTranslationRawSystem(IReadOnlyList<string>? terms)
     {
-        var terms_block = terms is { Count: > 0 } ? BuildTermsBlock(terms) : string.Empty;
-        return terms_block + TranslationRawSystem;
+        var termsBlock = terms is { Count: > 0 } ? BuildTermsBlock(terms) : string.Empty;
+        return termsBlock + TranslationRawSystem;
     }
 
     public static TransformPrompt BuildPrompt(
@@ -290,23 +290,23 @@ public static class TransformPromptBuilder
         PromptVariantId variant = PromptVariantId.Full,
         DictationContext? context = null)
     {
-        var is_cleanup = cleanupMode != CleanupModeId.None;
-        var is_translation = translation != TranslationTargetId.None;
-        // Sanitised before use_context is decided, so a context the sanitiser reduces to null
+        var isCleanup = cleanupMode != CleanupModeId.None;
+        var isTranslation = translation != TranslationTargetId.None;
+        // Sanitised before useContext is decided, so a context the sanitiser reduces to null
         // turns off the context branch.
         context = DictationContextSanitizer.Sanitize(context);
         // Doubts need the full 1-8 rule set and a single-language reply, so they apply only to
         // Full cleanup without translation.
-        var use_doubts = is_cleanup
-                         && !is_translation
-                         && variant == PromptVariantId.Full;
-        var use_context = use_doubts && context is not null;
+        var useDoubts = isCleanup
+                        && !isTranslation
+                        && variant == PromptVariantId.Full;
+        var useContext = useDoubts && context is not null;
 
         // Only the Lean cleanup and raw translation prompts take terms here; Full cleanup and
         // clean-then-translate get them from the splice below.
-        var system = is_translation
-            ? (is_cleanup ? TranslationSystem : BuildTranslationRawSystem(terms))
-            : is_cleanup
+        var system = isTranslation
+            ? (isCleanup ? TranslationSystem : BuildTranslationRawSystem(terms))
+            : isCleanup
                 ? variant == PromptVariantId.Lean
                     ? BuildLeanSystem(terms)
                     : CleanupSystem
@@ -314,8 +314,8 @@ public static class TransformPromptBuilder
 
         // Full cleanup and clean-then-translate, in either variant, get the terms block before
         // their formatting rules; Lean cleanup and raw translation already hold it.
-        if ((variant == PromptVariantId.Lean == false || is_translation)
-            && is_cleanup && terms is { Count: > 0 }
+        if ((variant != PromptVariantId.Lean || isTranslation)
+            && isCleanup && terms is { Count: > 0 }
             && system.Contains(Phase2Marker, StringComparison.Ordinal))
         {
             system = system.Replace(
@@ -326,7 +326,7 @@ public static class TransformPromptBuilder
 
         // With context the plain-text line is kept and the context format is appended later
         // instead of replaced.
-        if (use_doubts && !use_context)
+        if (useDoubts && !useContext)
         {
             system = system.Replace(
                 ResponseFormat,
@@ -334,24 +334,24 @@ public static class TransformPromptBuilder
                 StringComparison.Ordinal);
         }
 
-        var temperature = is_translation
+        var temperature = isTranslation
             ? TranslationTemperature
             : CleanupTemperature;
         // The dictation is wrapped in source tags so the prompts can tell the model to process
         // only source and ignore context.
-        var user = variant == PromptVariantId.Lean && is_cleanup
+        var user = variant == PromptVariantId.Lean && isCleanup
             ? LeanUserLead + "<source>\n" + text + "\n</source>"
             : "<source>\n" + text + "\n</source>";
-        if (use_context)
+        if (useContext)
         {
             system += ContextDoubtResponseFormat;
             // Context is placed before the source block in the same user message.
             user = BuildContextUser(context!, user);
         }
-        LlmResponseFormat? response_format = null;
-        if (use_doubts)
+        LlmResponseFormat? responseFormat = null;
+        if (useDoubts)
         {
-            response_format = use_context
+            responseFormat = useContext
                 ? LlmResponseFormat.JsonSchema(
                     ContextCleanupSchemaName,
                     ContextCleanupSchema,
@@ -368,8 +368,8 @@ public static class TransformPromptBuilder
             system,
             user,
             temperature,
-            ResolveMaxTokens(text) + (use_doubts ? MinMaxTokens : 0),
-            response_format);
+            ResolveMaxTokens(text) + (useDoubts ? MinMaxTokens : 0),
+            responseFormat);
     }
 
     /// <summary>

@@ -44,8 +44,7 @@ public class TransformTextHandler(
         IReadOnlyList<CleanupDoubt> doubts = [];
         // Spoken symbols are normalized before anything else, so every later check and fallback
         // compares against this normalized source, not the raw input.
-        var sourceNormalization = SpokenSymbolNormalizer.Apply(command.Text);
-        var source = sourceNormalization.Text;
+        var source = SpokenSymbolNormalizer.Apply(command.Text).Text;
         string text;
         if (command.CleanupMode == CleanupModeId.None
             && command.Translation == TranslationTargetId.None)
