@@ -29,9 +29,9 @@ public static class AccountProfileQuery
         bool? autoRenewEnabled = null;
         BillingPeriod? billingPeriod = null;
 
-        // Renewal and billing period are only shown for a non-default plan type; for the default
-        // value both stay null.
-        if (subscription.PlanId != default(PlanType))
+        // Renewal and billing period are only shown for a plan other than Trial; for a trial both
+        // stay null.
+        if (subscription.PlanId != PlanType.Trial)
         {
             autoRenewEnabled = subscription.AutoRenewEnabled;
             billingPeriod = subscription.BillingPeriod;

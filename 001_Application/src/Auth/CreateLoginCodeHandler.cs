@@ -39,13 +39,13 @@ public sealed class CreateLoginCodeHandler : IRequestHandler<CreateLoginCodeRequ
         var now = DateTime.UtcNow;
 
         // Инвалидируем предыдущие коды этого пользователя
-        var old = await _context.LoginCodes
+        var unusedCodes = await _context.LoginCodes
             .Where(c => c.UserId == request.UserId && c.UsedAt == null)
             .ToListAsync(cancellationToken);
         // Marking old unused codes as used leaves at most one live code per user, so only the
         // newest handoff works.
-        foreach (var o in old)
-            o.UsedAt = now;
+        foreach (var unusedCode in unusedCodes)
+            unusedCode.UsedAt = now;
 
         // Only the hash is stored; the raw code is returned once and cannot be recovered later.
         var rawCode = LoginCodeGenerator.GenerateRawCode();
