@@ -10,7 +10,7 @@ public sealed record AdminMoneyTotal(string Currency, decimal Amount, int Count)
 
 public sealed record AdminPlanCountRow(PlanType PlanId, string PlanName, int Count);
 
-public sealed record AdminTopTokenUser(Guid UserId, string Email, int Tokens);
+public sealed record AdminTopTokenUser(Guid UserId, string? Email, int Tokens);
 
 public sealed record AdminDailyPoint(DateTime Date, int Count);
 

@@ -11,7 +11,7 @@ public sealed record AdminUserDetails(
     DateTime? LastActivityAt,
     bool IsBlocked,
     DateTimeOffset? LockoutEnd,
-    AdminUserSubscriptionInfo Subscription,
+    AdminUserSubscriptionInfo? Subscription,
     AdminUserTokenStats Tokens,
     AdminAudioStats Audio,
     IReadOnlyList<AdminUserPaymentRow> Payments,

@@ -14,4 +14,4 @@ public sealed record AdminUserPaymentRow(
     string PlanName,
     BillingPeriod BillingPeriod,
     PaymentStatus Status,
-    string ProviderPaymentId);
+    string? ProviderPaymentId);
