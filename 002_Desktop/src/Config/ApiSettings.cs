@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Configuration;
-
 namespace Desktop.Config;
 
 public static class ApiSettings

@@ -46,7 +46,7 @@ public sealed class AudioLevelControl : UserControl
         _animTimer.Tick += (_, _) => OnAnimTick();
     }
 
-    [DefaultValue(10)]
+    [DefaultValue(DefaultBarCount)]
     public int BarCount { get; set; }
 
     [DefaultValue(typeof(Color), "220, 130, 155")]
@@ -129,7 +129,7 @@ public sealed class AudioLevelControl : UserControl
         int originX = client.X + (client.Width - totalWidth) / 2;
         // This is the shared bottom edge of the bars, which grow upward from it. Example: a client
         // height of 40 puts it at 30, so a full bar spans 10..30.
-        float centerY = client.Top + (client.Height + ActiveBarHeight) / 2f;
+        float bottomY = client.Top + (client.Height + ActiveBarHeight) / 2f;
 
         for (int i = 0; i < count; i++)
         {
@@ -137,7 +137,7 @@ public sealed class AudioLevelControl : UserControl
             // Level 0 gives an 8 px bar and level 1 gives a 20 px bar.
             float barHeight = IdleBarHeight + level * (ActiveBarHeight - IdleBarHeight);
             int x = originX + i * (barWidth + spacing);
-            float y = centerY - barHeight;
+            float y = bottomY - barHeight;
             Color barColor = InterpolateColor(InactiveColor, ActiveColor, level);
 
             // Height is rounded up so fractional bars are never cut short; y is truncated.

@@ -48,9 +48,9 @@ public sealed class DoubtChoiceItemControl : Control
 
     public override Size GetPreferredSize(Size proposedSize)
     {
-        var digit = Measure(Digit.ToString(), _digitFont);
-        var text = Measure(Text, _textFont);
-        return new Size(HorizontalPadding * 2 + digit.Width + DigitGap + text.Width, Math.Max(digit.Height, text.Height) + 6);
+        var digitSize = Measure(Digit.ToString(), _digitFont);
+        var textSize = Measure(Text, _textFont);
+        return new Size(HorizontalPadding * 2 + digitSize.Width + DigitGap + textSize.Width, Math.Max(digitSize.Height, textSize.Height) + 6);
     }
 
     protected override void OnMouseEnter(EventArgs e)

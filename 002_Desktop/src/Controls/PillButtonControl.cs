@@ -32,8 +32,8 @@ public sealed class PillButtonControl : Control
 
     public override Size GetPreferredSize(Size proposedSize)
     {
-        var text = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.SingleLine);
-        return new Size(text.Width + Padding.Horizontal, text.Height + Padding.Vertical);
+        var textSize = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.SingleLine);
+        return new Size(textSize.Width + Padding.Horizontal, textSize.Height + Padding.Vertical);
     }
 
     protected override void OnTextChanged(EventArgs e)

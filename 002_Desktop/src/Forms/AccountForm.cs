@@ -1,5 +1,4 @@
 using System.Globalization;
-using Desktop.Models;
 using Desktop.Services;
 
 namespace Desktop.Forms;

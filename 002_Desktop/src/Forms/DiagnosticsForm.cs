@@ -71,14 +71,14 @@ public sealed class DiagnosticsForm : Form
             return;
         }
 
-        var screen = Screen.FromRectangle(anchor.Bounds).WorkingArea;
+        var workingArea = Screen.FromRectangle(anchor.Bounds).WorkingArea;
         var x = anchor.Right + Gap;
-        if (x + Width > screen.Right)
+        if (x + Width > workingArea.Right)
         {
-            x = Math.Max(screen.Left, anchor.Left - Width - Gap);
+            x = Math.Max(workingArea.Left, anchor.Left - Width - Gap);
         }
 
-        var y = Math.Max(screen.Top, Math.Min(anchor.Bottom - Height, screen.Bottom - Height));
+        var y = Math.Max(workingArea.Top, Math.Min(anchor.Bottom - Height, workingArea.Bottom - Height));
         Location = new Point(x, y);
     }
 }

@@ -20,8 +20,8 @@ public sealed class DictationFallbackForm : Form
 
     private static readonly Color CardBackground = Color.FromArgb(40, 40, 40);
 
-    private readonly TextBox _text;
-    private readonly PillButtonControl _copy;
+    private readonly TextBox _textBox;
+    private readonly PillButtonControl _copyButton;
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = DictationFallbackTiming.TimerTickMs };
     private DateTime _dismissAtUtc;
     private DateTime? _copyFeedbackUntilUtc;
@@ -46,7 +46,7 @@ public sealed class DictationFallbackForm : Form
             Text = "Не удалось вставить — текст здесь",
         };
 
-        _text = new TextBox
+        _textBox = new TextBox
         {
             BackColor = CardBackground,
             BorderStyle = BorderStyle.None,
@@ -59,7 +59,7 @@ public sealed class DictationFallbackForm : Form
             TabStop = false,
         };
 
-        _copy = new PillButtonControl
+        _copyButton = new PillButtonControl
         {
             Text = CopyText,
             Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
@@ -71,8 +71,8 @@ public sealed class DictationFallbackForm : Form
             PillHoverColor = Color.FromArgb(203, 119, 144),
             PillPressedColor = Color.FromArgb(150, 80, 102),
         };
-        _copy.Size = new Size(_copy.GetPreferredSize(Size.Empty).Width + 24, 32);
-        _copy.Click += (_, _) => CopyToClipboard();
+        _copyButton.Size = new Size(_copyButton.GetPreferredSize(Size.Empty).Width + 24, 32);
+        _copyButton.Click += (_, _) => CopyToClipboard();
 
         var close = new CloseGlyphButtonControl { Size = new Size(30, 30), BackColor = CardBackground, Margin = new Padding(0, 1, 0, 0) };
         close.Click += (_, _) => CloseImmediately();
@@ -87,9 +87,9 @@ public sealed class DictationFallbackForm : Form
             WrapContents = false,
         };
         footer.Controls.Add(close);
-        footer.Controls.Add(_copy);
+        footer.Controls.Add(_copyButton);
 
-        Controls.Add(_text);
+        Controls.Add(_textBox);
         Controls.Add(footer);
         Controls.Add(title);
 
@@ -104,9 +104,9 @@ public sealed class DictationFallbackForm : Form
 
     public void Present(string text)
     {
-        _text.Text = text;
-        var textHeight = TextRenderer.MeasureText(text, _text.Font, new Size(CardWidth - CardPadding * 2, int.MaxValue), TextFormatFlags.WordBreak).Height;
-        _text.ScrollBars = textHeight > MaxTextHeight ? ScrollBars.Vertical : ScrollBars.None;
+        _textBox.Text = text;
+        var textHeight = TextRenderer.MeasureText(text, _textBox.Font, new Size(CardWidth - CardPadding * 2, int.MaxValue), TextFormatFlags.WordBreak).Height;
+        _textBox.ScrollBars = textHeight > MaxTextHeight ? ScrollBars.Vertical : ScrollBars.None;
         ClientSize = new Size(CardWidth, CardPadding * 2 + 24 + Math.Min(textHeight + 8, MaxTextHeight) + 40);
         PlaceNearCursor();
         _dismissAtUtc = DateTime.UtcNow.AddMilliseconds(DictationFallbackTiming.AutoDismissMs);
@@ -133,7 +133,7 @@ public sealed class DictationFallbackForm : Form
     {
         try
         {
-            Clipboard.SetText(_text.Text);
+            Clipboard.SetText(_textBox.Text);
         }
         catch (Exception)
         {
@@ -141,7 +141,7 @@ public sealed class DictationFallbackForm : Form
             return;
         }
 
-        _copy.Text = CopiedText;
+        _copyButton.Text = CopiedText;
         _copyFeedbackUntilUtc = DateTime.UtcNow.AddMilliseconds(DictationFallbackTiming.CopyFeedbackMs);
         _dismissAtUtc = DateTime.UtcNow.AddMilliseconds(DictationFallbackTiming.AfterCopyDismissMs);
         _fadeStartedUtc = null;
@@ -154,7 +154,7 @@ public sealed class DictationFallbackForm : Form
         if (_copyFeedbackUntilUtc is { } feedbackUntil && now >= feedbackUntil)
         {
             _copyFeedbackUntilUtc = null;
-            _copy.Text = CopyText;
+            _copyButton.Text = CopyText;
         }
 
         if (now < _dismissAtUtc)
