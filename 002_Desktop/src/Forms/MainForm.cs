@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Application.TransformText;
 using Desktop.Helpers;
 using Desktop.Models;
@@ -135,7 +134,7 @@ public partial class MainForm : Form
         }
         else if (_settings.LoadAuth().IsAuthenticated)
         {
-            _ = SyncSubscriptionOnStartupAsync();
+            _ = SyncSubscriptionAsync();
         }
 
         _ = WarmUpSpeechAsync();
@@ -213,7 +212,7 @@ public partial class MainForm : Form
 
         auth = _settings.LoadAuth();
         _sayPlusApiClient.SetBearerToken(auth.Token);
-        _ = SyncSubscriptionOnStartupAsync();
+        _ = SyncSubscriptionAsync();
     }
 
     private void OpenOnboardingForm(bool isDebugRun)
@@ -301,13 +300,13 @@ public partial class MainForm : Form
         _sayPlusApiClient.SetBearerToken(_settings.LoadAuth().Token);
         if (result.IsAuthenticated)
         {
-            _ = SyncSubscriptionOnStartupAsync();
+            _ = SyncSubscriptionAsync();
         }
 
         _ = WarmUpSpeechAsync();
     }
 
-    private async Task SyncSubscriptionOnStartupAsync()
+    private async Task SyncSubscriptionAsync()
     {
         if (!_settings.LoadAuth().IsAuthenticated)
         {
@@ -386,7 +385,7 @@ public partial class MainForm : Form
         action();
     }
 
-    private void ShowTrayToast(string body, int durationMs = 15000, Action? onClick = null, string? title = null)
+    private void ShowTrayToast(string body, int durationMs = ToastDurations.ExplanationMs, Action? onClick = null, string? title = null)
     {
         _trayToast.Show(title ?? "SayPlus", body, onClick, durationMs);
     }
@@ -641,7 +640,7 @@ public partial class MainForm : Form
         {
             lines.Add(
                 $"Бесплатный режим: осталось {_subscriptionService.FreeRemaining} " +
-                $"из {10} фраз на сегодня");
+                $"из {FreeDailyQuotaService.DailyLimit} фраз на сегодня");
         }
 
         lines.Add(_updateAvailable ? "Доступно обновление" : hint);
@@ -806,7 +805,7 @@ public partial class MainForm : Form
 
         // A batch counts as speech only if its loudest bar reaches 0.08. Quieter batches leave the
         // last-speech time alone, so background hiss does not keep a click session open.
-        if (peak < 0.08f)
+        if (peak < RecordingService.SpeechDetectionThreshold)
         {
             return;
         }
@@ -1102,14 +1101,9 @@ public partial class MainForm : Form
 
         try
         {
-            (string Text, bool CloudFailed) cloudResult;
-            string raw;
-            bool cloudFailed;
             try
             {
-                cloudResult = await RecognizeSpeechAsync(wav, _sessionMode);
-                raw = cloudResult.Text;
-                cloudFailed = cloudResult.CloudFailed;
+                var (raw, cloudFailed) = await RecognizeSpeechAsync(wav, _sessionMode);
                 LogTranscriptionResult(raw);
                 if (string.IsNullOrWhiteSpace(raw))
                 {
@@ -1477,9 +1471,8 @@ public partial class MainForm : Form
         (string Text, DictationModeId? FallbackMode, TransformFallbackKind? FallbackKind) result,
         DictationModeId mode)
     {
-        // Item2 is the translation target. Leading filler is cut only from untranslated text, and
-        // only when there is any text.
-        if (DictationModes.ToTransformArgs(mode).Item2 != TranslationTargetId.None
+        // Leading filler is cut only from untranslated text, and only when there is any text.
+        if (DictationModes.ToTransformArgs(mode).Translation != TranslationTargetId.None
             || string.IsNullOrWhiteSpace(result.Text))
         {
             return result;
@@ -1841,11 +1834,11 @@ public partial class MainForm : Form
             case RecordingStopReason.TooShort:
                 // 6400 bytes at 32000 bytes per second is 200 ms, which is why the log line says
                 // "~200 ms".
-                _diagnostics.Line($"отсев: короче {6400} байт (~200 мс)");
+                _diagnostics.Line($"отсев: короче {RecordingService.MinimumRecordingBytes} байт (~200 мс)");
                 break;
             case RecordingStopReason.NoSpeech:
                 _diagnostics.Line("отсев: пик " + peak.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) +
-                                   " ниже порога " + 0.08f.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                                   " ниже порога " + RecordingService.SpeechDetectionThreshold.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case RecordingStopReason.NotStarted:
                 _diagnostics.Line("отсев: записи не было");
@@ -2134,7 +2127,7 @@ public partial class MainForm : Form
                     "SayPlus",
                     text,
                     () => OpenPaywallForm(PaywallReason.Manual),
-                    20000);
+                    ToastDurations.ReminderMs);
             });
         }
         else
@@ -2144,7 +2137,7 @@ public partial class MainForm : Form
                 "SayPlus",
                 text,
                 () => OpenPaywallForm(PaywallReason.Manual),
-                20000);
+                ToastDurations.ReminderMs);
         }
 
         // A forced reminder does not use up today's once-a-day slot.

@@ -1,7 +1,7 @@
 namespace Desktop.Helpers;
 
 /// <summary>
-/// Времена показа индикатор-toast'ов серверного switch-mode: фиксированные значения.
+/// Времена показа toast'ов: фиксированные значения.
 /// </summary>
 public static class ToastDurations
 {

@@ -1,18 +1,17 @@
 using Desktop.Forms;
+using Desktop.Helpers;
 
 namespace Desktop.Services;
 
 public sealed class TrayToastService
 {
+    private TrayToastForm? _current;
+
     /// <summary>
     /// The default lifetime of 20 seconds suits reminders; callers pass a shorter duration for
     /// other messages.
     /// </summary>
-    private const int ReminderDurationMs = 20000;
-
-    private TrayToastForm? _current;
-
-    public void Show(string title, string message, Action? onClick = null, int durationMs = ReminderDurationMs)
+    public void Show(string title, string message, Action? onClick = null, int durationMs = ToastDurations.ReminderMs)
     {
         // Only one toast is kept; a new one closes the previous first.
         Dismiss();
