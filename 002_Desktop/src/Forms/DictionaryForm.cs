@@ -506,14 +506,14 @@ public sealed class DictionaryForm : Form
                 duplicates++;
                 continue;
             }
-            if (candidate.Length > 64)
+            if (candidate.Length > UserWordsService.MaxWordLength)
             {
                 tooLong++;
                 continue;
             }
             // The limit is checked per line. With 299 words, pasting three new ones adds one and
             // counts two as overLimit.
-            if (_allWords.Count >= 300)
+            if (_allWords.Count >= UserWordsService.MaxWords)
             {
                 overLimit++;
                 continue;
@@ -579,7 +579,7 @@ public sealed class DictionaryForm : Form
         {
             return;
         }
-        if (value.Length > 64)
+        if (value.Length > UserWordsService.MaxWordLength)
         {
             SetStatus("Слово длиннее 64 символов", ErrorText);
             return;
@@ -695,10 +695,10 @@ public sealed class DictionaryForm : Form
 
     private void UpdateCounter()
     {
-        _counterLabel.Text = $"{_allWords.Count} из 300";
+        _counterLabel.Text = $"{_allWords.Count} из {UserWordsService.MaxWords}";
         // The counter is neutral below 280, uses the warning colour from 280 to 299, and the error
         // colour at 300 or more, where AddWords accepts nothing more.
-        _counterLabel.ForeColor = _allWords.Count >= 300
+        _counterLabel.ForeColor = _allWords.Count >= UserWordsService.MaxWords
             ? ErrorText
             : _allWords.Count >= WarningThreshold ? WarningText : MutedText;
     }

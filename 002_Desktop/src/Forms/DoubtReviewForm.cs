@@ -417,11 +417,11 @@ public sealed class DoubtReviewForm : Form
     void FitToText()
     {
         var lineHeight = _text.Font.Height;
-        // textBottom is the Y of the last character. A value of at most half a line means the
-        // whole text fits on the first line.
-        var textBottom = _text.TextLength == 0 ? 0 : _text.GetPositionFromCharIndex(_text.TextLength - 1).Y;
+        // lastLineTop is the Y of the top of the last character's line. A value of at most half a
+        // line means the whole text fits on the first line.
+        var lastLineTop = _text.TextLength == 0 ? 0 : _text.GetPositionFromCharIndex(_text.TextLength - 1).Y;
         int width;
-        if (textBottom <= lineHeight / 2)
+        if (lastLineTop <= lineHeight / 2)
         {
             const int shortTextWidth = 560;
             var textWidth = TextRenderer.MeasureText(_resultText, _baseFont,
@@ -436,7 +436,7 @@ public sealed class DoubtReviewForm : Form
         }
         // The text area is one line taller than the top of the last line, plus 4 px, and kept
         // between 72 and 220 px. Longer text scrolls inside the box.
-        var height = Math.Clamp(textBottom + lineHeight + 4, MinTextHeight, MaxTextHeight);
+        var height = Math.Clamp(lastLineTop + lineHeight + 4, MinTextHeight, MaxTextHeight);
         ClientSize = new Size(width, CardPadding * 2 + HeaderRowHeight + height + OptionsRowHeight + FooterRowHeight);
     }
 
@@ -464,7 +464,7 @@ public sealed class DoubtReviewForm : Form
             for (var i = 0; i < variants.Count; i += 1)
             {
                 var variant = variants[i];
-                // Item digits start at 1, matching ChooseByIndex, which uses digit - 1 as the
+                // Item digits start at 1, matching ChooseByDigit, which uses digit - 1 as the
                 // index. Digit 0 is kept for the custom item.
                 var item = new DoubtChoiceItemControl(i + 1, variant, custom: false)
                 {
@@ -615,7 +615,7 @@ public sealed class DoubtReviewForm : Form
     }
 
 
-    void ChooseByIndex(int digit)
+    void ChooseByDigit(int digit)
     {
         if (digit == 0)
         {
@@ -644,7 +644,7 @@ public sealed class DoubtReviewForm : Form
         doubtIndex >= 0 && doubtIndex < _choices.Length &&
         string.Equals(_choices[doubtIndex], variant, StringComparison.Ordinal);
 
-    // source — всегда верхняя строка: точка входа карточки и видит её в первую очередь.
+    // source всегда идёт первым вариантом, за ним — альтернативы.
     List<string> GetVariants(int doubtIndex)
     {
         var variants = new List<string>();
@@ -665,7 +665,7 @@ public sealed class DoubtReviewForm : Form
         return variants;
     }
 
-    // Текущий выбор обязан быть показним вариантом: иначе индексы клавиш и
+    // Текущий выбор обязан быть показанным вариантом: иначе индексы клавиш и
     // подсветка расходятся с тем, что реально вставится, — клавиша 1 меняет фразу,
     // а Enter вставляет прежнее.
     List<string> GetDisplayVariants(int doubtIndex)
@@ -685,9 +685,9 @@ public sealed class DoubtReviewForm : Form
         if (e.Button != MouseButtons.Left)
             return;
 
-        var doubt = FindDoubtAt(e.Location);
-        if (doubt >= 0)
-            SetActive(doubt);
+        var doubtIndex = FindDoubtAt(e.Location);
+        if (doubtIndex >= 0)
+            SetActive(doubtIndex);
     }
 
 
@@ -704,13 +704,13 @@ public sealed class DoubtReviewForm : Form
         if (_text.TextLength == 0)
             return -1;
 
-        var character = _text.GetCharIndexFromPosition(point);
-        if (character < 0 || character >= _text.TextLength)
+        var charIndex = _text.GetCharIndexFromPosition(point);
+        if (charIndex < 0 || charIndex >= _text.TextLength)
             return -1;
 
         // Точка ниже последней строки всё равно «ближайший» символ; точка левее
         // левого поля содержит следующую строку с её отступом — оба промаха отсекаются.
-        var lineTop = _text.GetPositionFromCharIndex(character).Y;
+        var lineTop = _text.GetPositionFromCharIndex(charIndex).Y;
         // The hit is accepted only if the point lies within one font height of the top of the
         // character's line.
         if (point.Y < lineTop || point.Y > lineTop + _text.Font.Height)
@@ -718,7 +718,7 @@ public sealed class DoubtReviewForm : Form
 
         foreach (var span in _spans)
         {
-            if (character >= span.Start && character < span.Start + span.Length)
+            if (charIndex >= span.Start && charIndex < span.Start + span.Length)
                 return span.DoubtIndex;
         }
         return -1;
@@ -804,7 +804,7 @@ public sealed class DoubtReviewForm : Form
         };
         if (digit >= 0)
         {
-            ChooseByIndex(digit);
+            ChooseByDigit(digit);
             return true;
         }
 

@@ -310,15 +310,15 @@ public sealed class OnboardingForm : SysForms.Form
     {
         // Shrinks the dialog to leave a 32 px margin inside the screen's working area, with a
         // floor of 320x280. For example, on a 1024x360 working area the 400 px height becomes 328.
-        var wa = SysForms.Screen.FromControl(this).WorkingArea;
-        var maxW = Math.Max(320, wa.Width - 32);
-        var maxH = Math.Max(280, wa.Height - 32);
-        if (Width <= maxW && Height <= maxH)
+        var workingArea = SysForms.Screen.FromControl(this).WorkingArea;
+        var maxWidth = Math.Max(320, workingArea.Width - 32);
+        var maxHeight = Math.Max(280, workingArea.Height - 32);
+        if (Width <= maxWidth && Height <= maxHeight)
         {
             return;
         }
 
-        Size = new SysDrawing.Size(Math.Min(Width, maxW), Math.Min(Height, maxH));
+        Size = new SysDrawing.Size(Math.Min(Width, maxWidth), Math.Min(Height, maxHeight));
         CenterToScreen();
     }
 
@@ -409,7 +409,7 @@ public sealed class OnboardingForm : SysForms.Form
             // Гейт = пройденная авторизация (вошёл по коду), не подписка.
             OnboardingStep.Auth => OnboardingAccessPolicy.CanProceedFromAuth(
                 _settingsService.LoadAuth().IsAuthenticated, _authPinStep),
-            // Гейт proceed — факт реального ввода, не флаг "попытка~сделана".
+            // Гейт — распознанный текст в поле и законченная расшифровка.
             OnboardingStep.Shortcut => !string.IsNullOrWhiteSpace(_practiceStep.PracticeTextBox.Text) && !_practiceTranscribing,
             _ => true
         };
@@ -464,8 +464,7 @@ public sealed class OnboardingForm : SysForms.Form
     }
 
     /// <summary>
-    /// Navigation order is Welcome, Auth, Model, Shortcut, Complete. Auth comes before Model even
-    /// though the enum is not in that order.
+    /// Navigation order is Welcome, Auth, Model, Shortcut, Complete, the same as the enum order.
     /// </summary>
     private OnboardingStep GetNextStep(OnboardingStep step)
     {

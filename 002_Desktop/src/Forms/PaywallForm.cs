@@ -339,7 +339,7 @@ public sealed class PaywallForm : Form
 
         // The scenario can declare itself expired, and a cache that is no longer active forces the
         // expired text even when the scenario does not.
-        var shouldExpire = data.Expired || !_subscriptionService.IsActive();
+        var showExpired = data.Expired || !_subscriptionService.IsActive();
         var expiresAt = cache.ExpiresAtUtc;
         // For device-limit reasons with no cached expiry, the scenario's own date is used so the
         // expired headline can still show one.
@@ -349,7 +349,7 @@ public sealed class PaywallForm : Form
         }
 
         SetBenefitsVisible(data.ShowBenefits);
-        if (shouldExpire)
+        if (showExpired)
         {
             ApplyExpiredTitleAndSubtitle(cache.PlanName, expiresAt, isTrialPlan);
         }
