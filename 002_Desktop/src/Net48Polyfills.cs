@@ -58,7 +58,7 @@ internal static class Net48Polyfills
         /// </summary>
         public string[] Split(char separator, StringSplitOptions options)
         {
-            var trim = ((int)options & 2) != 0;
+            var trim = (options & StringSplitOptions.TrimEntries) != 0;
             var removeEmpty = (options & StringSplitOptions.RemoveEmptyEntries) != 0;
             var result = new List<string>();
             foreach (var part in text.Split(separator))

@@ -17,9 +17,9 @@ internal static class DiagnosticTargetInfo
         // A zero handle has no process or class to query, so it gets its own label instead of "? /
         // ?".
         if (hwnd == 0) return "нет окна";
-        var name = FocusHelper.TryGetProcessName(hwnd) ?? "?";
-        var cls = NativeWindowClassHelper.GetClassName(hwnd) ?? "?";
-        return $"{name} / {cls}";
+        var processName = FocusHelper.TryGetProcessName(hwnd) ?? "?";
+        var className = NativeWindowClassHelper.GetClassName(hwnd) ?? "?";
+        return $"{processName} / {className}";
     }
 
     /// <summary>

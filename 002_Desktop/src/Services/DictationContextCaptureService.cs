@@ -56,8 +56,8 @@ public sealed class DictationContextCaptureService
         // Чтение поля тянет UIA/MSAA, у которых нет собственного таймаута: на
         // тяжёлой рабочей странице оно могло повиснуть, а shutdown ждал задачу (#3632).
         // Снимок текста поля идёт через отдельную задачу с мягким дедлайном; после
-        // таймаута контекст уходит без полей по тому же правилу, что и любой сбой
-        // (§3.3 спеки), и финализация диктовки не ждёт дольше фиксированного бюджета.
+        // таймаута контекст уходит без полей по тому же правилу, что и любой сбой,
+        // и финализация диктовки не ждёт дольше фиксированного бюджета.
         var fieldTask = Task.Run(() => _fieldReader.Read(rootHwnd, inputHwnd), cancellationToken);
         // The delay shares the caller's token, so cancelling ends the wait early; the read task
         // itself is not stopped and may keep running in the background after the timeout.

@@ -18,7 +18,7 @@ public sealed class DictationFallbackService
         if (string.IsNullOrWhiteSpace(text))
             return;
 
-        // Одна диктовка — одна готовка: новая заменяет предыдущую.
+        // Одна диктовка — один готовник: новая заменяет предыдущую.
         Dismiss();
 
         _current = new DictationFallbackForm();

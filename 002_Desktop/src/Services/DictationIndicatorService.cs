@@ -356,7 +356,7 @@ public sealed class DictationIndicatorService : IDisposable
         // processed.
         pill.BeginInvoke(new Action(() =>
         {
-            if (!_disposed && _wantedVisible && _pill is { IsDisposed: false } p)
+            if (!_disposed && _wantedVisible && _pill is { IsDisposed: false })
             {
                 _pill.ShowIdle();
             }
@@ -382,12 +382,12 @@ public sealed class DictationIndicatorService : IDisposable
         var cursor = System.Windows.Forms.Cursor.Position;
         // Only visible forms count; the hidden panel keeps its old bounds, which would otherwise
         // keep the hover alive.
-        if (_pill is { IsDisposed: false, Visible: true } p && p.Bounds.Contains(cursor))
+        if (_pill is { IsDisposed: false, Visible: true } && _pill.Bounds.Contains(cursor))
         {
             return true;
         }
 
-        if (_panel is { IsDisposed: false } pp && _panel.IsShown && _panel.Bounds.Contains(cursor))
+        if (_panel is { IsDisposed: false } && _panel.IsShown && _panel.Bounds.Contains(cursor))
         {
             return true;
         }

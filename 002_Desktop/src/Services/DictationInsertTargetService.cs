@@ -49,17 +49,17 @@ public sealed class DictationInsertTargetService
 
         // Zero means UI Automation found no inner field, so the foreground window, which already
         // holds keyboard focus, is taken as the Ctrl+V target.
-        var verdict = _getInputTarget(targetRootWindow);
-        if (verdict == 0)
-            verdict = _getForegroundWindow();
+        var inputTarget = _getInputTarget(targetRootWindow);
+        if (inputTarget == 0)
+            inputTarget = _getForegroundWindow();
 
         // Both the root and the resolved target are checked, because the fallback foreground
         // window may belong to a different process than the root.
-        if (_isOwnProcessWindow(targetRootWindow) || _isOwnProcessWindow(verdict))
+        if (_isOwnProcessWindow(targetRootWindow) || _isOwnProcessWindow(inputTarget))
             return DictationInsertVerdict.BlockedByPolicy;
 
         // #3645: диктовка только в поля ввода — явно запрещённую поверхность не вставляем.
-        if (IsNonPasteSurface(verdict) || IsNonPasteSurface(targetRootWindow))
+        if (IsNonPasteSurface(inputTarget) || IsNonPasteSurface(targetRootWindow))
             return DictationInsertVerdict.BlockedByPolicy;
 
         return DictationInsertVerdict.Allowed;

@@ -5,13 +5,13 @@ namespace Desktop.Services;
 /// </summary>
 public enum DictationPasteOutcome
 {
-    /// <summary>Отправлено и подтверждено сравнением foreground до/после.</summary>
+    /// <summary>Отправлено и подтверждено сравнением поля до/после.</summary>
     SuccessConfirmed,
-    /// <summary>Отправлено, но по сигналу фокуса подтверждения нет.</summary>
+    /// <summary>Отправлено, но вставку в поле не классического Edit проверить нельзя.</summary>
     SuccessUnconfirmed,
     /// <summary>Не отправлено или не вставилось.</summary>
     Failed,
-    /// <summary>Полный fallback: вставка запрещена настройками или целевым процессом.</summary>
+    /// <summary>Полный fallback: окна для вставки нет, это наше окно или поверхность без вставки.</summary>
     BlockedByPolicy,
 }
 

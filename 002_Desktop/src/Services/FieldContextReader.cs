@@ -61,18 +61,18 @@ public sealed class FieldContextReader
         // The focus may have left the target window by now; another program's field is not read.
         if (element is null || element.Current.ProcessId != processId
             || !element.TryGetCurrentPattern(TextPattern.Pattern, out var pattern)
-            || pattern is not TextPattern text)
+            || pattern is not TextPattern textPattern)
         {
             return default;
         }
 
-        var selection = text.GetSelection();
+        var selection = textPattern.GetSelection();
         if (selection.Length == 0)
             return default;
 
-        var before = text.DocumentRange.Clone();
+        var before = textPattern.DocumentRange.Clone();
         before.MoveEndpointByRange(TextPatternRangeEndpoint.End, selection[0], TextPatternRangeEndpoint.Start);
-        var after = text.DocumentRange.Clone();
+        var after = textPattern.DocumentRange.Clone();
         after.MoveEndpointByRange(TextPatternRangeEndpoint.Start, selection[0], TextPatternRangeEndpoint.End);
 
         var beforeText = before.GetText(-1);

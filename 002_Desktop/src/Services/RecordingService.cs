@@ -46,7 +46,8 @@ public sealed class RecordingService : IDisposable
     private static readonly WaveFormat TargetFormat = new(16000, 16, 1);
 
     /// <summary>
-    /// 结束录音时等待设备末尾数据回调的上限，避免 WASAPI 回调线程卡住时 UI 长时间无响应。
+    /// The longest wait for the device's final callback when a take stops, so a stuck WASAPI
+    /// callback thread cannot leave the UI unresponsive for long.
     /// </summary>
     private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(2);
 
@@ -101,7 +102,7 @@ public sealed class RecordingService : IDisposable
         }
     }
 
-    /// <summary>Normalized voice levels (0–1) for the top overlay bars; also used for 无声音 detection.</summary>
+    /// <summary>Normalized voice levels (0–1) for the top overlay bars; also used for silence detection.</summary>
     public event EventHandler<float[]>? BarLevelsChanged;
 
     public void StartRecording()
@@ -132,8 +133,9 @@ public sealed class RecordingService : IDisposable
                 _outputStream = new MemoryStream();
                 _recordingStopped = new ManualResetEventSlim(false);
 
-                // 创建 WasapiCapture 时清除当前同步上下文，避免捕获对象绑定到 GUI 线程的
-                // 同步上下文：音频线程等待 GUI 队列、GUI 线程又等待音频线程时会形成死锁。
+                // The synchronization context is cleared while WasapiCapture is created, so the
+                // capture is not bound to the GUI thread's context: the audio thread waiting on the
+                // GUI queue while the GUI thread waits on the audio thread would deadlock.
                 var originalContext = SynchronizationContext.Current;
                 SynchronizationContext.SetSynchronizationContext(null);
                 try
@@ -211,8 +213,8 @@ public sealed class RecordingService : IDisposable
         try
         {
             capture.StopRecording();
-            // 等音频线程停稳再清理，否则 OnRecordingStopped 容易看到已 dispose 的
-            // _writer/_resampler；超时兜底 2s 避免 UI 卡死
+            // Waits for the audio thread to settle before the drain and cleanup below; the 2 s
+            // StopTimeout keeps the UI from hanging if the device never reports the stop.
             stopped?.Wait(StopTimeout);
         }
         catch
@@ -435,7 +437,8 @@ public sealed class RecordingService : IDisposable
     }
 
     /// <summary>
-    /// 将一段 16-bit PCM 切成 <paramref name="levels"/> 长度个段，用 RMS 转成各柱的 0–1 电平。
+    /// Splits a 16-bit PCM buffer into <paramref name="levels"/>.Length slices and turns each
+    /// slice's RMS into a 0–1 bar level.
     /// </summary>
     private static void CalculateBarLevels(byte[] buffer, int byteCount, Span<float> levels)
     {

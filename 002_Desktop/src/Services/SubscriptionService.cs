@@ -226,13 +226,13 @@ public sealed class SubscriptionService
         if (!IsActive())
             return null;
 
-        var reason = LoadCache().ExpiresAtUtc;
-        if (reason == null)
+        var expiresAtUtc = LoadCache().ExpiresAtUtc;
+        if (expiresAtUtc == null)
             return null;
 
         // Counts calendar days in UTC, ignoring time of day: an expiry at 00:30 tomorrow gives 1
         // even if it is 23:00 today.
-        var daysLeft = (reason.Value.Date - DateTime.UtcNow.Date).Days;
+        var daysLeft = (expiresAtUtc.Value.Date - DateTime.UtcNow.Date).Days;
         return daysLeft switch
         {
             1 => PaywallReason.TrialDaysLeft1,

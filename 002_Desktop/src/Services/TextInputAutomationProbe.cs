@@ -112,10 +112,7 @@ internal static class TextInputAutomationProbe
         if (controlType == ControlType.ComboBox)
             return SupportsEditableValue(element);
 
-        if (SupportsEditableValue(element) || SupportsTextPattern(element))
-            return true;
-
-        return false;
+        return SupportsEditableValue(element) || SupportsTextPattern(element);
     }
 
     private static bool IsEnabledAndFocusable(AutomationElement element)

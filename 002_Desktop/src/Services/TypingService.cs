@@ -156,8 +156,7 @@ public sealed class TypingService
 
             // Outside classic edits, Ctrl+V is sent but insertion cannot be verified, so the
             // result is unconfirmed and the clipboard is kept for the late paste.
-            var pasteSent = _sendCtrlV();
-            if (!pasteSent)
+            if (!_sendCtrlV())
             {
                 return DictationPasteOutcome.Failed;
             }
